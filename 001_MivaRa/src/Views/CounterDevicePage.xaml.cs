@@ -1,0 +1,18 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using MivaRa.Services;
+
+namespace MivaRa.Views
+{
+	[Devices.SensorType('H', 'c')]
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class CounterDevicePage : DevicePage
+	{
+		public CounterDevicePage()
+		{
+			// Builds the compiled XAML layout; must run before any view is touched.
+			InitializeComponent();
+		}
+	}
+}

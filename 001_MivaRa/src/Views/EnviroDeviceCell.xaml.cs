@@ -1,0 +1,24 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using System.Runtime.CompilerServices;
+using Xamarin.Essentials;
+using static MivaRa.Controls.CellElement;
+using HivePlots;
+using System.Timers;
+using System.Reactive.Linq;
+using HiveBluetooth.DiagnosticCmds;
+using MivaRa.Devices;
+
+namespace MivaRa.Views
+{
+    [SensorType('E', 'x')] //Enviro
+    public partial class EnviroDeviceCell : ContentView
+    {
+        public EnviroDeviceCell()
+        {
+            // Builds the XAML layout, whose bindings expect a context exposing Title,
+            // StateDisplay, LastSeen, Rssi and Data.
+            InitializeComponent();
+        }
+    }
+}
