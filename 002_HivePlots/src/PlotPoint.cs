@@ -1,4 +1,3 @@
-using SkiaSharp.Views.Forms;
 using SkiaSharp;
 
 namespace HivePlots

@@ -368,8 +368,8 @@ namespace HivePlots
         {
             Rectangle fill = new Rectangle(x, y, width, height);
 
-            Layout.LayoutChildIntoBoundingRegion(_scroll, fill);
-            Layout.LayoutChildIntoBoundingRegion(_graph, fill);
+            Xamarin.Forms.Layout.LayoutChildIntoBoundingRegion(_scroll, fill);
+            Xamarin.Forms.Layout.LayoutChildIntoBoundingRegion(_graph, fill);
         }
     }
 }

@@ -70,9 +70,9 @@ namespace MivaRa.Devices.PlotData
             _getter = getter;
             
             _offset = Math.Max(from, source.MinIndex);
-            // Capped at MaxIndex and not at MaxIndex + 1, so the newest sample is never included;
+            // Capped at MaxIndex + 1, since to is exclusive, so the newest sample is included;
             // an empty or inverted range gives zero.
-            _count = Math.Max(0, Math.Min(to, source.MaxIndex) - _offset);
+            _count = Math.Max(0, Math.Min(to, source.MaxIndex + 1) - _offset);
         }
 
         public PlotPoint this[int index]
