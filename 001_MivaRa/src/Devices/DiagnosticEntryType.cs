@@ -1,4 +1,4 @@
-namespace MivaRa.Services
+namespace MivaRa.Devices
 {
     /// <summary>
     /// Diagnostic entry type.

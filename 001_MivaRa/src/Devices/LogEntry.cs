@@ -1,7 +1,7 @@
 using System;
 using Xamarin.Forms;
 
-namespace MivaRa.Services
+namespace MivaRa.Devices
 {
     /// <summary>
     /// Log entry decoded from device bytes: byte 0 is the type, bytes 1 to 4 a little-endian

@@ -1,6 +1,6 @@
 using HiveBluetooth;
 
-namespace MivaRa.Services
+namespace MivaRa.Devices.Data
 {
     /// <summary>
     /// An internal sensor data packet.

@@ -1,4 +1,4 @@
-namespace MivaRa.Services
+namespace MivaRa.Devices
 {
     /// <summary>
     /// Device state enumeration.
