@@ -9,6 +9,10 @@ namespace MivaRa.Devices
         /// Order matters if states are compared by value; New is the default.
         /// </summary>
         New,
+        /// <summary>
+        /// The same value as New: the state a new device starts in.
+        /// </summary>
+        None = New,
         Ready,
         Connecting,
         Discovering,
@@ -16,6 +20,10 @@ namespace MivaRa.Devices
         Connected,
         Disconnected,
         Failed,
-        Lost
+        Lost,
+        Configuring,
+        Upgrading,
+        Resetting,
+        DownloadingDiagnostics
     }
 }

@@ -1,5 +1,4 @@
 using HivePlots;
-using HivePlots.Axes;
 using System;
 using System.Threading.Tasks;
 
@@ -20,6 +19,18 @@ namespace MivaRa.Devices
                 for (var x = 0; x < _plots.Length; x++)
                 {
                     _plots[x] = new Devices.PlotData.PlotData<PlotSample>(30000);
+                }
+            }
+
+            /// <summary>
+            /// The channel's plot source, with its A and B value series.
+            /// </summary>
+            public Devices.PlotData.PlotSource<PlotSample> this[int channel]
+            {
+                get
+                {
+                    var plot = _plots[channel];
+                    return plot.GetSource(plot.GetSeries(s => s.ValueA, System.Drawing.Color.Blue), plot.GetSeries(s => s.ValueB, System.Drawing.Color.Red));
                 }
             }
         }

@@ -4,10 +4,21 @@ using Xamarin.Forms;
 namespace MivaRa.Devices
 {
     /// <summary>
+    /// One line of a device log, as LogView shows it.
+    /// </summary>
+    public interface ILogEntry
+    {
+        /// <summary>
+        /// The row's view; null shows the entry in the default cell, as its ToString().
+        /// </summary>
+        View CreateView();
+    }
+
+    /// <summary>
     /// Log entry decoded from device bytes: byte 0 is the type, bytes 1 to 4 a little-endian
     /// timestamp, the rest the message.
     /// </summary>
-    internal class DataDiagnosticEntry : IDiagnosticEntry
+    internal class DataLogEntry : ILogEntry
     {
         internal static readonly System.Text.Encoding s_encoding = System.Text.Encoding.ASCII;
 
@@ -15,7 +26,7 @@ namespace MivaRa.Devices
         string _message;
         int _time;
 
-        public DataDiagnosticEntry(byte[] data, ref int? referenceTime)
+        public DataLogEntry(byte[] data, ref int? referenceTime)
         {
             this._type = (DiagnosticEntryType)data[0];
             // Types above RxText are shown as hex, text types as ASCII.
@@ -30,7 +41,7 @@ namespace MivaRa.Devices
             this._time = time - reference;
         }
 
-        #region IDiagnosticEntry implementation
+        #region ILogEntry implementation
 
         public string TimeStamp
         {
@@ -118,7 +129,22 @@ namespace MivaRa.Devices
             }
         }
 
-        #endregion // IDiagnosticEntry implementation
+        public View CreateView()
+        {
+            return new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                BackgroundColor = this.BackColor,
+                Children =
+                {
+                    new Label { Text = this.TimeStamp, TextColor = this.TextColor },
+                    new Label { Text = this.TypeSign, TextColor = this.TextColor },
+                    new Label { Text = this.Message, TextColor = this.TextColor, HorizontalOptions = LayoutOptions.FillAndExpand }
+                }
+            };
+        }
+
+        #endregion // ILogEntry implementation
 
         public override string ToString()
         {
@@ -129,16 +155,16 @@ namespace MivaRa.Devices
     /// <summary>
     /// Plain text entry, shown with a "===" prefix.
     /// </summary>
-    internal class TextDiagnosticEntry : IDiagnosticEntry
+    internal class TextLogEntry : ILogEntry
     {
         string _message;
 
-        public TextDiagnosticEntry(string message)
+        public TextLogEntry(string message)
         {
             this._message = message;
         }
 
-        #region IDiagnosticEntry implementation
+        #region ILogEntry implementation
 
         public string Message
         {
@@ -148,7 +174,12 @@ namespace MivaRa.Devices
             }
         }
 
-        #endregion // IDiagnosticEntry implementation
+        public View CreateView()
+        {
+            return null;
+        }
+
+        #endregion // ILogEntry implementation
 
         public override string ToString()
         {
@@ -159,16 +190,16 @@ namespace MivaRa.Devices
     /// <summary>
     /// Wraps an exception; Message is the exception message and ToString the full exception.
     /// </summary>
-    internal class ErrorDiagnosticEntry : IDiagnosticEntry
+    internal class ErrorLogEntry : ILogEntry
     {
         Exception _error;
 
-        public ErrorDiagnosticEntry(Exception error)
+        public ErrorLogEntry(Exception error)
         {
             this._error = error;
         }
 
-        #region IDiagnosticEntry implementation
+        #region ILogEntry implementation
 
         public Exception Error
         {
@@ -186,7 +217,12 @@ namespace MivaRa.Devices
             }
         }
 
-        #endregion // IDiagnosticEntry implementation
+        public View CreateView()
+        {
+            return null;
+        }
+
+        #endregion // ILogEntry implementation
 
         public override string ToString()
         {

@@ -8,7 +8,6 @@ using MivaRa.Managers;
 using MivaRa.Extensions;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using MyToolkit.Mvvm;
 using MivaRa.Models;
 using Microsoft.AppCenter.Crashes;
 using System.Collections.Generic;

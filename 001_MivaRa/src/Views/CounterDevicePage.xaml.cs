@@ -1,8 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using MivaRa.Services;
-
 namespace MivaRa.Views
 {
 	[Devices.SensorType('H', 'c')]

@@ -2,11 +2,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Runtime.CompilerServices;
 using Xamarin.Essentials;
-using static MivaRa.Controls.CellElement;
 using HivePlots;
 using System.Timers;
 using System.Reactive.Linq;
-using HiveBluetooth.DiagnosticCmds;
 using MivaRa.Devices;
 
 namespace MivaRa.Views

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Timers;
 using Xamarin.Forms;
-using MyToolkit.Messaging;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.AppCenter.Analytics;
 using HiveBluetooth;

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using MivaRa.HiveCore;
 using MivaRa.Devices;
 
 namespace MivaRa.Views

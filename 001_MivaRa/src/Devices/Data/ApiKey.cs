@@ -9,9 +9,7 @@ using Xamarin.Essentials;
 using Newtonsoft.Json;
 
 using MivaRa.Extensions;
-using MivaRa.Persistence;
 using MivaRa.Devices.Data;
-using MivaRa.Services.Platform;
 
 namespace MivaRa.Devices.Data
 {

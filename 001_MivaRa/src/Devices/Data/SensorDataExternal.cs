@@ -1,19 +1,24 @@
 using HiveBluetooth;
+using MivaRa.Extensions;
 
 namespace MivaRa.Devices.Data
 {
     /// <summary>
     /// An external sensor data packet.
     /// </summary>
+    [SensorType('H', 'e')]
     public class SensorDataExternal : SensorData
     {
         /// <summary>
-        /// Initializes a new instance of the <see cref="T:MivaRa.Services.SensorDataExternal"/> class.
+        /// Battery voltage range in V of the voltage scale, mapped to 0–100 %.
         /// </summary>
-        /// <param name="payload">The raw payload from the sensor.</param>
-        public SensorDataExternal(byte[] payload) : base(payload)
-        {
-        }
+        private const double MinVoltage = 2.5;
+        private const double MaxVoltage = 4.5;
+
+        /// <summary>
+        /// Battery percentage at or below which a warning is shown.
+        /// </summary>
+        private const int VoltagePercentageLimit = 10;
 
         /// <summary>
         /// Gets the voltage.
@@ -28,6 +33,13 @@ namespace MivaRa.Devices.Data
                 return (2500 + this[4] * 2000 / 255).ToDecimal(3);
             }
         }
+
+        /// <summary>
+        /// Gets the battery charge percentage.
+        /// </summary>
+        public int VoltagePercentage => Voltage.ToPercentage(MinVoltage, MaxVoltage);
+
+        public override bool VoltageWarning => VoltagePercentage <= VoltagePercentageLimit;
 
         /// <summary>
         /// Gets the humidity.
@@ -82,6 +94,11 @@ namespace MivaRa.Devices.Data
                 return IntExtensions.ToDecimal((short)(this[9] | (this[10] << 8)), 2);
             }
         }
+
+        /// <summary>
+        /// A negative weight shows that the scale needs to be set to zero.
+        /// </summary>
+        public bool WeightWarning => Weight < 0;
 
         /// <summary>
         /// Gets the raw scale value.

@@ -1,19 +1,18 @@
 using HiveBluetooth;
+using MivaRa.Extensions;
 
 namespace MivaRa.Devices.Data
 {
     /// <summary>
     /// An internal sensor data packet.
     /// </summary>
+    [SensorType('H', 'i')]
     public class SensorDataInternal : SensorData
     {
         /// <summary>
-        /// Initializes a new instance of the <see cref="T:MivaRa.Services.SensorDataInternal"/> class.
+        /// Battery percentage at or below which a warning is shown.
         /// </summary>
-        /// <param name="payload">The raw payload from the sensor.</param>
-        public SensorDataInternal(byte[] payload) : base(payload)
-        {
-        }
+        private const int VoltagePercentageLimit = 10;
 
         /// <summary>
         /// Gets the voltage.
@@ -28,6 +27,13 @@ namespace MivaRa.Devices.Data
                 return (Length > 11 ? 2000 + this[4] * 1500 / 255 : 2500 + this[4] * 1000 / 255).ToDecimal(3);
             }
         }
+
+        /// <summary>
+        /// Gets the battery charge percentage over the voltage scale of this packet length.
+        /// </summary>
+        public int VoltagePercentage => Voltage.ToPercentage(Length > 11 ? 2.0 : 2.5, 3.5);
+
+        public override bool VoltageWarning => VoltagePercentage <= VoltagePercentageLimit;
 
         /// <summary>
         /// Gets the humidity.
