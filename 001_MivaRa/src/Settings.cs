@@ -35,14 +35,13 @@ namespace MivaRa
 		/// <summary>
 		/// Snapshot of the per-type flags in this order: counters, varroa killers, gateways,
 		/// internal, external, enviro. LoadDefaultValues and OnDisplayAllChanged must keep the same
-		/// order. It is all false until the first snapshot, so clearing DisplayAll before then
-		/// hides every type.
+		/// order. The first snapshot is of the loaded values, taken when Instance is created.
 		/// </summary>
 		private readonly bool[] _defaultValues = new bool[ 6 ];
 
 		public static readonly Settings Instance = new Settings();
 
-		private Settings() { }
+		private Settings() { LoadDefaultValues(); }
 
 		// PROPERTIES
 

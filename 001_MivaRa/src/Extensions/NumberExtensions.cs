@@ -13,9 +13,8 @@ namespace MivaRa.Extensions
 
         public static int? ToPercentage<T>(this T? value, double min, double max) where T : struct, System.IComparable, System.IConvertible
         {
-            // A null reading yields 0, not null, so callers see an empty gauge rather than no
-            // value.
-            return value == null ? 0 : ToPercentage(value.Value, min, max);
+            // A null reading yields null, so cells show their TargetNullValue rather than 0 %.
+            return value == null ? (int?)null : ToPercentage(value.Value, min, max);
         }
         public static int ToPercentage<T>(this T value, double min, double max) where T : struct, System.IComparable, System.IConvertible
         {
