@@ -1,0 +1,53 @@
+using System.Globalization;
+using System.Linq;
+using MivaRa.Devices;
+using MivaRa.Views;
+using PhoneHost;
+using Xamarin.Forms;
+using Xunit;
+
+namespace MivaRa.Tests
+{
+    /// <summary>Job 1, the start: the shell, the culture, and the scan following the app's lifecycle.</summary>
+    [Collection("App")]
+    public sealed class StartTests
+    {
+        readonly AppFixture _app;
+
+        public StartTests(AppFixture app)
+        {
+            _app = app;
+        }
+
+        [Fact]
+        public void StartShowsTheShellScansAndFollowsSleepAndResume()
+        {
+            _app.GoHome();
+
+            // new App(): the shell with its four menu items, on Home, in the phone's culture.
+            var titles = _app.Run(() => ((Shell)_app.App.MainPage).Items.Select(i => i.Title).ToArray());
+            Assert.IsType<AppShell>(_app.App.MainPage);
+            Assert.Equal(new[] { "Home", "Settings", "Admin login", "About" }, titles);
+            Assert.IsType<ScanPage>(_app.CurrentPage);
+            var culture = DependencyService.Get<IOsCulture>().GetCultureName();
+            Assert.Equal(culture, CultureInfo.DefaultThreadCurrentCulture?.Name);
+            Assert.Equal(culture, CultureInfo.DefaultThreadCurrentUICulture?.Name);
+
+            // SendStart: the scan runs and the eight devices of the file show, strongest first.
+            _app.WaitUntil(() => DeviceManager.Instance.DisplayedDevices.Count() == 8, "the eight devices show");
+            Assert.True(_app.IsScanning);
+            var rssis = _app.Run(() => DeviceManager.Instance.DisplayedDevices.Select(d => d.Rssi).ToArray());
+            Assert.Equal(new[] { -45, -50, -55, -60, -65, -70, -75, -80 }, rssis);
+            var rows = _app.Rows;
+            Assert.Equal(8, rows.Count);
+            Assert.Equal(new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown" }.Select(n => _app.Device(n)),
+                rows.Select(r => r.Cell.BindingContext));
+
+            // Sleep stops the scan, resume starts it again.
+            Phone.Sleep();
+            Assert.False(_app.IsScanning);
+            Phone.Resume();
+            Assert.True(_app.IsScanning);
+        }
+    }
+}
