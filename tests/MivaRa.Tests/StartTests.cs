@@ -33,14 +33,14 @@ namespace MivaRa.Tests
             Assert.Equal(culture, CultureInfo.DefaultThreadCurrentCulture?.Name);
             Assert.Equal(culture, CultureInfo.DefaultThreadCurrentUICulture?.Name);
 
-            // SendStart: the scan runs and the eight devices of the file show, strongest first.
-            _app.WaitUntil(() => DeviceManager.Instance.DisplayedDevices.Count() == 8, "the eight devices show");
+            // SendStart: the scan runs and the nine devices of the file show, strongest first.
+            _app.WaitUntil(() => DeviceManager.Instance.DisplayedDevices.Count() == 9, "the nine devices show");
             Assert.True(_app.IsScanning);
             var rssis = _app.Run(() => DeviceManager.Instance.DisplayedDevices.Select(d => d.Rssi).ToArray());
-            Assert.Equal(new[] { -45, -50, -55, -60, -65, -70, -75, -80 }, rssis);
+            Assert.Equal(new[] { -45, -50, -55, -60, -65, -70, -75, -80, -85 }, rssis);
             var rows = _app.Rows;
-            Assert.Equal(8, rows.Count);
-            Assert.Equal(new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown" }.Select(n => _app.Device(n)),
+            Assert.Equal(9, rows.Count);
+            Assert.Equal(new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown", "heater-v1" }.Select(n => _app.Device(n)),
                 rows.Select(r => r.Cell.BindingContext));
 
             // Sleep stops the scan, resume starts it again.
