@@ -196,7 +196,7 @@ namespace MivaRa.Tests
 
         #region Devices and radio
 
-        /// <summary>The app's device for a device of the devices file, by its name there ("gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown"); null until scanned.</summary>
+        /// <summary>The app's device for a device of the devices file, by its name there ("gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown", "heater-v1"); null until scanned.</summary>
         public Device Device(string name)
         {
             var id = _deviceIds[name];
