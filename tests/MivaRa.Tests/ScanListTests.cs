@@ -30,7 +30,7 @@ namespace MivaRa.Tests
                 ("scale", typeof(ExternalSensorCell), "Humidity  54.9 %  Temperature  18.5 ℃  Pressure  1013.2 hPa  Weight  42.50 kg"),
                 ("counter", typeof(CounterCell), "Signal  50 %"),
                 ("enviro", typeof(EnviroDeviceCell), "Battery  3.200 V  CO2  650 ppm  TVOC  120 ppb  CCS811 current  20 μA  CCS811 ADC  512"),
-                ("heater", typeof(HeaterCell), "Set temperature  42.0 ℃  Hive temperature  -1.5 ℃  Time elapsed  00:30:00"),
+                ("heater", typeof(HeaterCell), "Set temperature  36.0 ℃  Hive temperature  35.2 ℃  Time elapsed  00:30:00"),
                 ("rangetest", typeof(UnknownSensorCell), "Range tester"),
                 ("unknown", typeof(UnknownSensorCell), "Unknown sensor (Zq)"),
             };

@@ -19,11 +19,11 @@ namespace MivaRa.Tests
         [Fact]
         public void TypeSwitchesDisplayAllAndTheLimitChooseTheListedDevices()
         {
-            var typed = new[] { "gateway", "internal", "scale", "counter", "enviro", "heater" };
+            var typed = new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "heater-v1" };
             try
             {
                 _app.GoHome();
-                _app.WaitUntil(() => _app.Rows.Count == 8, "the eight devices show");
+                _app.WaitUntil(() => _app.Rows.Count == 9, "the nine devices show");
 
                 // Display all off keeps the type switches as they were: every typed device stays
                 // listed, a device of no listed type is hidden.
@@ -34,7 +34,7 @@ namespace MivaRa.Tests
 
                 // Display all on lists all; a type switch turned off hides its type and turns Display all off.
                 _app.Switch("Display all");
-                Assert.Equal(8, Listed().Length);
+                Assert.Equal(9, Listed().Length);
                 _app.Switch("Display gateways");
                 Assert.Equal(Switches(false, true, true, false, true, true, true), SwitchRows());
                 Assert.Equal(typed.Skip(1), Listed());
@@ -102,7 +102,7 @@ namespace MivaRa.Tests
         string[] Listed()
         {
             _app.Menu("Home");
-            var names = new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown" };
+            var names = new[] { "gateway", "internal", "scale", "counter", "enviro", "heater", "rangetest", "unknown", "heater-v1" };
             var listed = _app.Rows.Select(r => names.First(n => _app.Device(n) == r.Cell.BindingContext)).ToArray();
             _app.Menu("Settings");
             return listed;

@@ -35,7 +35,8 @@ namespace MivaRa.Tests
 
             // SendStart: the scan runs and the nine devices of the file show, strongest first.
             _app.WaitUntil(() => DeviceManager.Instance.DisplayedDevices.Count() == 9, "the nine devices show");
-            Assert.True(_app.IsScanning);
+            // New devices are read once they are Ready, which pauses the scan for a moment.
+            _app.WaitUntil(() => _app.IsScanning, "the scan runs");
             var rssis = _app.Run(() => DeviceManager.Instance.DisplayedDevices.Select(d => d.Rssi).ToArray());
             Assert.Equal(new[] { -45, -50, -55, -60, -65, -70, -75, -80, -85 }, rssis);
             var rows = _app.Rows;
@@ -47,7 +48,7 @@ namespace MivaRa.Tests
             Phone.Sleep();
             Assert.False(_app.IsScanning);
             Phone.Resume();
-            Assert.True(_app.IsScanning);
+            _app.WaitUntil(() => _app.IsScanning, "the scan runs again");
         }
     }
 }
