@@ -52,6 +52,7 @@ namespace HiveBluetooth
     {
         readonly List<SimDevice> _devices;
         readonly List<BleWrite> _writes = new List<BleWrite>();
+        readonly HashSet<Guid> _outOfRange = new HashSet<Guid>();
         readonly List<(IObserver<IBleAdapter> Observer, SynchronizationContext Context)> _adapterObservers = new List<(IObserver<IBleAdapter>, SynchronizationContext)>();
         BleAdapterState _state = BleAdapterState.On;
 
@@ -70,6 +71,12 @@ namespace HiveBluetooth
 
         /// <summary>Raised on the writer's thread for each write, as it is made.</summary>
         public event EventHandler<BleWrite> Written;
+
+        /// <summary>A device out of range sends no adverts until it is back in range.</summary>
+        public void SetInRange(Guid uuid, bool inRange)
+        {
+            lock (_outOfRange) { if (inRange) { _outOfRange.Remove(uuid); } else { _outOfRange.Add(uuid); } }
+        }
 
         /// <summary>Switching it (the phone's Bluetooth on or off) sends the adapter to every WhenAdapterChanges subscriber.</summary>
         public BleAdapterState State
@@ -104,6 +111,7 @@ namespace HiveBluetooth
                 if (stopped || _state != BleAdapterState.On) { return; }
                 foreach (var device in _devices) {
                     if (stopped) { return; }
+                    lock (_outOfRange) { if (_outOfRange.Contains(device.Uuid)) { continue; } }
                     observer.OnNext(device.Advert);
                 }
             }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 2, the scan list: one cell per device type with its decoded advert data (the RSSI order is StartTests').</summary>
+    /// <summary>Job 2, the scan list: one cell per device type with its decoded advert data, a device lost after 30 s without adverts (the RSSI order is StartTests').</summary>
     [Collection("App")]
     public sealed class ScanListTests
     {
@@ -50,6 +50,27 @@ namespace MivaRa.Tests
             var warnings = _app.Run(() => WarningsLabel(((ViewCell)gateway.Cell).View));
             Assert.Equal(0, _app.Run(() => Grid.GetRow(warnings)));
             Assert.True(string.IsNullOrEmpty(_app.Run(() => warnings.Text)));
+        }
+
+        [Fact]
+        public void DeviceWithoutAdvertFor30SecondsIsLostAndComesBackWithTheNextOne()
+        {
+            _app.GoHome();
+            var device = _app.Device("unknown");
+            _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext == device), "the device is listed");
+            try
+            {
+                _app.Ble.SetInRange(device.BleDevice.Uuid, false);
+                _app.WaitUntil(() => device.State == MivaRa.Devices.DeviceState.Lost, "the device is lost", TimeSpan.FromSeconds(45));
+                Assert.Equal(30, device.LastSeen);
+                Assert.DoesNotContain(_app.Rows, r => r.Cell.BindingContext == device);
+            }
+            finally
+            {
+                _app.Ble.SetInRange(device.BleDevice.Uuid, true);
+            }
+            _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext == device), "the device is listed again");
+            Assert.NotEqual(MivaRa.Devices.DeviceState.Lost, device.State);
         }
 
         [Fact]
