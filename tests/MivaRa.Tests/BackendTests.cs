@@ -76,7 +76,7 @@ namespace MivaRa.Tests
 
             Assert.Contains($"POST /hives/{hives[0].Id}/sensor/{id}?currentProjectKey=demo-key [X-Api-Key: demo-key] -> 200", _app.ServerLog);
             Assert.Equal((hives[0].Name, hives[0].Id), _app.Run(() => (scale.Name, scale.HiveID)));
-            Assert.Equal($"Hive  {hives[0].Name}", _app.Row("Hive").Text);
+            Assert.Equal($"Hive:  {hives[0].Name}", _app.Row("Hive").Text);
             _app.GoHome();
         }
 
