@@ -83,9 +83,6 @@ namespace HivePlots
             _userScrolling = true;
             _userScrollingAt = Environment.TickCount;
 
-            // Following resumes once the user reaches the right end of the content.
-            _follow = e.ScrollX + _size.Width >= ContentSize.Width;
-
             RequireTimer();
 
             if(scrollDeltaX != 0 || scrollDeltaY != 0) // ignore "fake" scroll
@@ -96,6 +93,10 @@ namespace HivePlots
 
                 UpdateVisibleBounds();
             }
+
+            // Following resumes once the user reaches the right end of the content, decided after
+            // the drag is applied so the snap to the end does not take the drag a second time.
+            _follow = e.ScrollX + _size.Width >= ContentSize.Width;
         }
 
         void RequireTimer()

@@ -12,7 +12,7 @@ using Sample = MivaRa.Devices.HiveCounterDevice.PlotSample;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 16, HivePlots' PlotView drawing a counter channel's source, and the plot data window it reads.</summary>
+    /// <summary>Job 16, HivePlots' PlotView drawing a counter channel's source and scrolling with its overlay, and the plot data window it reads.</summary>
     [Collection("App")]
     public sealed class PlotTests
     {
@@ -59,6 +59,40 @@ namespace MivaRa.Tests
         }
 
         [Fact]
+        public void PlotViewScrollsBackThroughTheOverlayKeepsThePlaceAndFollowsAgainAtTheRightEnd()
+        {
+            // A = 0 with spikes (A = 10) at 150 and 280, one sample a pixel on 100 px: following shows
+            // 199..299, the spike at 280 in column 81. The test answers the overlay's ScrollToAsync as
+            // the native scroll view would (no renderer here moves ScrollX or raises Scrolled).
+            var data = new PlotData<Sample>(1000);
+            Add(data, 0, 300, 150, 280);
+            var (view, overlay) = _app.Run(() =>
+            {
+                var plot = new PlotView();
+                var scroll = (IScrollViewController)plot.Children.OfType<ScrollView>().Single();
+                scroll.ScrollToRequested += (sender, e) => scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
+                Platform.Show(plot, new Rectangle(0, 0, 100, 100));
+                plot.Source = data.GetSource(data.GetSeries(s => s.ValueA, Color.Blue));
+                return (plot, (ScrollView)scroll);
+            });
+            Assert.Equal(new[] { 280 - 199 }, Spikes(view));
+
+            // The user drags back 100 px: 99..199. New samples (a spike at 305) leave the window there; the
+            // scroll view takes their width once the drag is committed (1 s after its last event).
+            _app.Run(() => ((IScrollViewController)overlay).SetScrolledPosition(overlay.ScrollX - 100, 0));
+            Assert.Equal(new[] { 150 - 99 }, Spikes(view));
+            Add(data, 300, 310, 305);
+            _app.WaitUntil(() => overlay.ContentSize.Width == 309, "the drag is committed");
+            Assert.Equal(new[] { 150 - 99 }, Spikes(view));
+
+            // Dragged to the right end it follows again: 209..309, then 219..319.
+            _app.Run(() => ((IScrollViewController)overlay).SetScrolledPosition(overlay.ContentSize.Width - 100, 0));
+            Assert.Equal(new[] { 280 - 209, 305 - 209 }, Spikes(view));
+            Add(data, 310, 320);
+            Assert.Equal(new[] { 280 - 219, 305 - 219 }, Spikes(view));
+        }
+
+        [Fact]
         public void PlotPointsOfAWrappedRingRunFromTheOldestToTheNewestSample()
         {
             var data = new PlotData<Sample>(10);
@@ -76,6 +110,17 @@ namespace MivaRa.Tests
             Assert.Equal(10, series.GetPoints(0, 100).Count);
             Assert.Equal(new[] { 24f }, series.GetPoints(24, 30).Select(p => p.Y));
             Assert.Empty(series.GetPoints(20, 18));
+        }
+
+        /// <summary>Adds the samples from..to-1 on the main loop, A = 10 at the spikes and 0 elsewhere.</summary>
+        void Add(PlotData<Sample> data, int from, int to, params int[] spikes) =>
+            _app.Run(() => { for (var i = from; i < to; i++) data.AddSample(new Sample((byte)(spikes.Contains(i) ? 10 : 0), 0, false, false)); });
+
+        /// <summary>The columns of the spikes drawn (the right one of the two blue columns of each spike's rise, at row 20).</summary>
+        int[] Spikes(PlotView view)
+        {
+            var image = _app.Run(() => Image(view));
+            return Enumerable.Range(1, image.Width - 1).Where(x => image.GetPixel(x - 1, 20) == Blue && image.GetPixel(x, 20) == Blue).ToArray();
         }
 
         static SKBitmap Image(PlotView view) => SKBitmap.FromImage(view.Children.OfType<SKCanvasView>().Single().LastImage);
