@@ -171,6 +171,27 @@ namespace MivaRa.Tests
             }, "the scan list shows");
         }
 
+        /// <summary>Goes home, taps the device's row in the scan list and waits until its page has connected it.</summary>
+        public Device Open(string name)
+        {
+            GoHome();
+            WaitUntil(() => Device(name) != null && Rows.Any(r => r.Cell.BindingContext == Device(name)), $"{name} is listed");
+            var device = Device(name);
+            Tap(Rows.First(r => r.Cell.BindingContext == device).Number);
+            WaitUntil(() => device.State == DeviceState.Connected, $"{name} connects");
+            return device;
+        }
+
+        /// <summary>What the action prints (the Share and Launcher stand-ins print what they get).</summary>
+        public static string Output(Action action)
+        {
+            var original = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { action(); } finally { Console.SetOut(original); }
+            return output.ToString();
+        }
+
         #endregion
 
         #region Alerts
@@ -230,7 +251,8 @@ namespace MivaRa.Tests
             }
         }
 
-        static string RepositoryRoot()
+        /// <summary>The checkout's root, the folder holding MivaRa.slnx.</summary>
+        public static string RepositoryRoot()
         {
             for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
             {

@@ -258,14 +258,6 @@ namespace MivaRa.Tests
             return enabled;
         }
 
-        static string ImageFile()
-        {
-            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); ; folder = folder.Parent)
-            {
-                var path = Path.Combine(folder.FullName, "stubs", "ApiServer", "internal-sensor-2.0.0.0.bin");
-                if (File.Exists(path))
-                    return path;
-            }
-        }
+        static string ImageFile() => Path.Combine(AppFixture.RepositoryRoot(), "stubs", "ApiServer", "internal-sensor-2.0.0.0.bin");
     }
 }

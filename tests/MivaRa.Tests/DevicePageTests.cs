@@ -40,7 +40,7 @@ namespace MivaRa.Tests
             };
             foreach (var (name, page) in pages)
             {
-                var device = Open(name);
+                var device = _app.Open(name);
                 Assert.IsType(page, _app.CurrentPage);
                 Assert.Same(device, _app.Run(() => _app.CurrentPage.BindingContext));
                 if (name == "gateway")
@@ -68,7 +68,7 @@ namespace MivaRa.Tests
         [Fact]
         public void GatewayApnAndSimPinEntriesWriteTheirLegacyKeys()
         {
-            var gateway = Open("gateway");
+            var gateway = _app.Open("gateway");
             var before = ConfigWrites("gateway").Length;
 
             // Typing and leaving the entry without completing it changes nothing.
@@ -96,7 +96,7 @@ namespace MivaRa.Tests
         [Fact]
         public void EnviroIntervalTakesOnlyANumberOfItsTypeAndWritesIt()
         {
-            var enviro = Open("enviro");
+            var enviro = _app.Open("enviro");
             _app.WaitUntil(() => enviro.Configurable, "the enviro sensor's configuration is read");
             var before = ConfigWrites("enviro").Length;
 
@@ -114,7 +114,7 @@ namespace MivaRa.Tests
         [Fact]
         public void ScaleCalibrationConfirmsThenSetsZeroAndTheCalibrationWeight()
         {
-            var scale = Open("scale");
+            var scale = _app.Open("scale");
             _app.WaitUntil(() => scale.Configurable, "the scale can be configured");
             var before = ConfigWrites("scale").Length;
             try
@@ -145,17 +145,6 @@ namespace MivaRa.Tests
                 _app.Run(() => Application.Current.Properties.Remove("CalibrationWeight"));
                 _app.GoHome();
             }
-        }
-
-        /// <summary>Goes home, taps the device's row and waits until its page has connected it.</summary>
-        Device Open(string name)
-        {
-            _app.GoHome();
-            _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext != null && r.Cell.BindingContext == _app.Device(name)), $"{name} is listed");
-            _app.Tap(_app.Rows.First(r => r.Cell.BindingContext == _app.Device(name)).Number);
-            var device = _app.Device(name);
-            _app.WaitUntil(() => device.State == DeviceState.Connected, $"{name} connects");
-            return device;
         }
 
         /// <summary>A setting write takes the device out of Connected for a moment (and locks the entries).</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using HivePlots;
@@ -31,7 +30,7 @@ namespace MivaRa.Tests
         [Fact]
         public void GatewayLogStartsOnConnectRunsClearsAndSends()
         {
-            Open("gateway");
+            _app.Open("gateway");
             // On connect: logging asked for (01 02), the "Connected" line, then the device's first entry.
             WaitForLog("=== Connected", "00:00:00:000  :  Gateway diagnostics ready");
             Assert.Equal(new byte[] { 1, 2 }, LastWrite("gateway", Diagnostics));
@@ -51,7 +50,7 @@ namespace MivaRa.Tests
             _app.WaitUntil(() => LogRows().Count == 6, "the diagnostic entries show");
             Assert.Equal(new[] { "00:00:00:000  >>  AT", "00:00:00:250  <<  OK" }, LogRows().Take(2));
 
-            Assert.Contains($"[share] HiveGateway Diagnostic Log\n{Shared()}\n", Output(() => _app.Press("Send")));
+            Assert.Contains($"[share] HiveGateway Diagnostic Log\n{Shared()}\n", AppFixture.Output(() => _app.Press("Send")));
 
             _app.Press("Clear");
             _app.GoHome();
@@ -60,7 +59,7 @@ namespace MivaRa.Tests
         [Fact]
         public void RangeTestLogRunsSendsAndClears()
         {
-            Open("rangetest");
+            _app.Open("rangetest");
             WaitForLog("=== Connected", "00:00:00:000  :  Range test ready");
 
             var before = LogRows().Count;
@@ -70,7 +69,7 @@ namespace MivaRa.Tests
             Assert.Equal(new[] { "00:00:01:000  >>  ping 1", "00:00:01:099  <<  pong 1 rssi -67", "00:00:02:000  >>  ping 2", "00:00:02:099  <<  pong 2 rssi -71", "00:00:02:500  :  2/2 answered" },
                 LogRows().Skip(before));
 
-            Assert.Contains($"[share] Range Test Log\n{Shared()}\n", Output(() => _app.Press("Send")));
+            Assert.Contains($"[share] Range Test Log\n{Shared()}\n", AppFixture.Output(() => _app.Press("Send")));
 
             _app.Press("Clear");
             Assert.Empty(LogRows());
@@ -87,7 +86,7 @@ namespace MivaRa.Tests
 
             // Three packets arrive on subscribing; the last one's state bits are 0x555AAA: A set on
             // even channels (2A, 4A, ...), B on odd ones.
-            Open("counter");
+            _app.Open("counter");
             _app.WaitUntil(() => counter.ChannelPlot[0].XMax - counter.ChannelPlot[0].XMin + 1 == samples + 3, "the photo diagnostics arrive");
             var rows = _app.Rows.Select(r => r.Text).ToList();
             var plots = _app.Find<PlotView>();
@@ -109,7 +108,7 @@ namespace MivaRa.Tests
         [Fact]
         public async Task DiagnosticReportIsTheBlocksUpToTheEmptyNotification()
         {
-            var gateway = Open("gateway");
+            var gateway = _app.Open("gateway");
             Assert.True(_app.Run(() => gateway.CanRetrieveDiagnostics()));
 
             var report = await _app.RunAsync(() => gateway.GetDiagnosticsAsync(0x05));
@@ -128,7 +127,7 @@ namespace MivaRa.Tests
         [Fact]
         public void LegacyValueOfFifteenBytesGetsTwoHeaderBytes()
         {
-            var gateway = Open("gateway");
+            var gateway = _app.Open("gateway");
             _app.WaitUntil(() => gateway.Configurable, "the gateway's configuration is read");
             var count = _app.Writes("gateway").Count;
 
@@ -143,17 +142,6 @@ namespace MivaRa.Tests
             _app.GoHome();
         }
 
-        /// <summary>Opens the device's page from the scan list and waits until the device is connected.</summary>
-        Device Open(string name)
-        {
-            _app.GoHome();
-            _app.WaitUntil(() => _app.Device(name) != null && _app.Rows.Any(r => r.Cell.BindingContext == _app.Device(name)), $"{name} shows");
-            var device = _app.Device(name);
-            _app.Tap(_app.Rows.First(r => r.Cell.BindingContext == device).Number);
-            _app.WaitUntil(() => device.State == DeviceState.Connected, $"{name} connects");
-            return device;
-        }
-
         List<string> LogRows() => _app.Rows.Where(r => r.Cell.BindingContext is ILogEntry).Select(r => r.Text).ToList();
 
         /// <summary>The log as shared: its entries one a line, as the rows print them but with single spaces.</summary>
@@ -162,15 +150,5 @@ namespace MivaRa.Tests
         void WaitForLog(params string[] last) => _app.WaitUntil(() => LogRows().TakeLast(last.Length).SequenceEqual(last), "the log ends with " + string.Join(", ", last));
 
         byte[] LastWrite(string device, Guid characteristic) => _app.Writes(device).Last(w => w.Characteristic == characteristic).Data;
-
-        /// <summary>What the action prints (the Share stand-in prints what is shared).</summary>
-        static string Output(Action action)
-        {
-            var original = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { action(); } finally { Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

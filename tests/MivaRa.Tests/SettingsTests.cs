@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -68,21 +67,14 @@ namespace MivaRa.Tests
         public void AboutLinksGoToTheLauncherAndTheVersionShows()
         {
             _app.Menu("About");
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
+            var output = AppFixture.Output(() =>
             {
                 _app.Tap("Visit our website");
                 _app.Tap("Contact us");
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            });
 
             Assert.Equal(new[] { "[launcher] https://apiary-sensors.example", "[launcher] mailto:contact@apiary-sensors.example" },
-                output.ToString().Split(Environment.NewLine).Where(l => l.StartsWith("[launcher]")));
+                output.Split(Environment.NewLine).Where(l => l.StartsWith("[launcher]")));
             var version = typeof(App).Assembly.GetName().Version;
             Assert.Contains($"-- Version {version.ToString(3)} ({Math.Max(version.Revision, 0)}) --", _app.Screen);
             _app.GoHome();
