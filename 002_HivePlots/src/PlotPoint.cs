@@ -1,3 +1,4 @@
+using SkiaSharp.Views.Forms;
 using SkiaSharp;
 
 namespace HivePlots

@@ -107,6 +107,12 @@ namespace MivaRa.Tests
             Assert.Contains("POST /hives [X-Api-Key: other-key] -> 201", log);
             Assert.Contains(log, l => l.EndsWith($", Hc) registered to hive {hive}"));
             Assert.Contains($"POST /hives/{hive}/sensor [X-Api-Key: other-key] -> 200", log);
+
+            // The lookup the app made at its start, not found then, finds the registered sensor now.
+            var lookup = "sensors/" + _app.Run(() => counter.Address.ToHexString(true, true, null));
+            Assert.Contains($"GET /{lookup} -> 404", log);
+            var info = _app.RunAsync(() => ApiClientManager.Instance.GetAsync<SensorDeviceInfo>(lookup, null)).Result;
+            Assert.Equal(("Hive West", hive), (info.Name, info.HiveID));
             _app.GoHome();
         }
 

@@ -20,9 +20,9 @@ namespace MivaRa.Controls
     {
         // Bound to the device, so the cell hears of a new version or product without holding on
         // to the device.
-        private static readonly BindableProperty ProductProperty = BindableProperty.Create("Product", typeof(Guid), typeof(FirmwareCell), Guid.Empty, propertyChanged: OnFirmwareChanged);
+        public static readonly BindableProperty ProductProperty = BindableProperty.Create(nameof(Product), typeof(Guid), typeof(FirmwareCell), Guid.Empty, propertyChanged: OnFirmwareChanged);
 
-        private static readonly BindableProperty VersionProperty = BindableProperty.Create("Version", typeof(Version), typeof(FirmwareCell), null, propertyChanged: OnFirmwareChanged);
+        public static readonly BindableProperty VersionProperty = BindableProperty.Create(nameof(Version), typeof(Version), typeof(FirmwareCell), null, propertyChanged: OnFirmwareChanged);
 
         private readonly Label _available;
 
@@ -47,6 +47,18 @@ namespace MivaRa.Controls
                 Padding = new Thickness(15, 10),
                 Children = { label, version, _available }
             };
+        }
+
+        public Guid Product
+        {
+            get => (Guid)GetValue(ProductProperty);
+            set => SetValue(ProductProperty, value);
+        }
+
+        public Version Version
+        {
+            get => (Version)GetValue(VersionProperty);
+            set => SetValue(VersionProperty, value);
         }
 
         private static void OnFirmwareChanged(BindableObject bindable, object oldValue, object newValue) => ((FirmwareCell)bindable).CheckFirmware();

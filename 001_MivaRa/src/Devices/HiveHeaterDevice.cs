@@ -105,18 +105,25 @@ namespace MivaRa.Devices
         /// </summary>
         readonly struct PlotSample
         {
-            public readonly float HiveSet, HiveTemp, RegulatorOut, HeaterTemp, HeaterAbsTemp, HeaterOut;
+            public readonly float hiveSet, hiveTemp, regulatorOut, heaterTemp, heaterAbsTemp, heaterOut;
 
             public PlotSample(HiveHeaterData data)
             {
-                HiveSet = (float)data.HiveSet;
-                HiveTemp = (float)data.HiveTemp;
-                RegulatorOut = (float)data.RegulatorOut;
-                HeaterTemp = (float)data.HeaterTemp;
-                HeaterAbsTemp = (float)data.HeaterAbsTemp;
+                this.hiveSet = (float)data.HiveSet;
+                this.hiveTemp = (float)data.HiveTemp;
+                this.regulatorOut = (float)data.RegulatorOut;
+                this.heaterTemp = (float)data.HeaterTemp;
+                this.heaterAbsTemp = (float)data.HeaterAbsTemp;
                 // In percent, so the output shares the scale of the temperatures.
-                HeaterOut = (float)data.HeaterOut * 100;
+                this.heaterOut = (float)data.HeaterOut * 100;
             }
+
+            public float HiveSet { get { return hiveSet; } }
+            public float HiveTemp { get { return hiveTemp; } }
+            public float RegulatorOut { get { return regulatorOut; } }
+            public float HeaterTemp { get { return heaterTemp; } }
+            public float HeaterAbsTemp { get { return heaterAbsTemp; } }
+            public float HeaterOut { get { return heaterOut; } }
         }
 
         readonly Devices.PlotData.PlotData<PlotSample> _plotData = new Devices.PlotData.PlotData<PlotSample>(30000);

@@ -4,6 +4,9 @@ using Xamarin.Forms;
 
 namespace MivaRa.Helpers
 {
+    /// <summary>
+    /// True for any value but null, false for null.
+    /// </summary>
     public class NotNullConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

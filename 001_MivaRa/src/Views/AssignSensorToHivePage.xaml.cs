@@ -133,7 +133,7 @@ namespace MivaRa.Views
                 else
                 {
                     path = $"hives/{newHive.Id}/sensor";
-                    data = new {MacAddress = _device.Address.ToHexString(), SensorClassID = _device.Type.Class, SensorTypeID = _device.Type.Type };
+                    data = new {MacAddress = _device.Address.ToHexString(true, true, null), SensorClassID = _device.Type.Class, SensorTypeID = _device.Type.Type };
                 }
 
                 using (await ApiClientManager.Instance.PostAsync(path, _newProjectApiKey, data))

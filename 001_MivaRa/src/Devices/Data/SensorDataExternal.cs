@@ -10,9 +10,13 @@ namespace MivaRa.Devices.Data
     public class SensorDataExternal : SensorData
     {
         /// <summary>
-        /// Battery voltage range in V of the voltage scale, mapped to 0–100 %.
+        /// Battery voltage in V at the bottom of the voltage scale, mapped to 0 %.
         /// </summary>
         private const double MinVoltage = 2.5;
+
+        /// <summary>
+        /// Battery voltage in V at the top of the voltage scale, mapped to 100 %.
+        /// </summary>
         private const double MaxVoltage = 4.5;
 
         /// <summary>
@@ -37,9 +41,26 @@ namespace MivaRa.Devices.Data
         /// <summary>
         /// Gets the battery charge percentage.
         /// </summary>
-        public int VoltagePercentage => Voltage.ToPercentage(MinVoltage, MaxVoltage);
+        /// <value>The battery charge in %.</value>
+        public int VoltagePercentage
+        {
+            get
+            {
+                return Voltage.ToPercentage(MinVoltage, MaxVoltage);
+            }
+        }
 
-        public override bool VoltageWarning => VoltagePercentage <= VoltagePercentageLimit;
+        /// <summary>
+        /// Gets whether the battery is low.
+        /// </summary>
+        /// <value><c>true</c> at or below the battery percentage limit.</value>
+        public override bool VoltageWarning
+        {
+            get
+            {
+                return VoltagePercentage <= VoltagePercentageLimit;
+            }
+        }
 
         /// <summary>
         /// Gets the humidity.
@@ -96,9 +117,16 @@ namespace MivaRa.Devices.Data
         }
 
         /// <summary>
-        /// A negative weight shows that the scale needs to be set to zero.
+        /// Gets whether the scale needs to be set to zero.
         /// </summary>
-        public bool WeightWarning => Weight < 0;
+        /// <value><c>true</c> for a negative weight.</value>
+        public bool WeightWarning
+        {
+            get
+            {
+                return Weight < 0;
+            }
+        }
 
         /// <summary>
         /// Gets the raw scale value.

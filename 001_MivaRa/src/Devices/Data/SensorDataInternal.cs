@@ -31,9 +31,26 @@ namespace MivaRa.Devices.Data
         /// <summary>
         /// Gets the battery charge percentage over the voltage scale of this packet length.
         /// </summary>
-        public int VoltagePercentage => Voltage.ToPercentage(Length > 11 ? 2.0 : 2.5, 3.5);
+        /// <value>The battery charge in %.</value>
+        public int VoltagePercentage
+        {
+            get
+            {
+                return Voltage.ToPercentage(Length > 11 ? 2.0 : 2.5, 3.5);
+            }
+        }
 
-        public override bool VoltageWarning => VoltagePercentage <= VoltagePercentageLimit;
+        /// <summary>
+        /// Gets whether the battery is low.
+        /// </summary>
+        /// <value><c>true</c> at or below the battery percentage limit.</value>
+        public override bool VoltageWarning
+        {
+            get
+            {
+                return VoltagePercentage <= VoltagePercentageLimit;
+            }
+        }
 
         /// <summary>
         /// Gets the humidity.
