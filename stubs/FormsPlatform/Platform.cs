@@ -1,8 +1,9 @@
 // Stand-in for the phone's part of Xamarin.Forms (Forms.Init, the UI thread and the screen of a
 // phone; no renderer is rebuilt): one main-loop thread for main-thread calls, timers and awaits;
 // what the screen shows counts as platform-enabled (the main page, the current page, whatever is
-// added to the running Application's tree) and pages shown whole get the screen's size; alerts
-// and action sheets wait in a list until answered.
+// added to the running Application's tree) and pages shown whole get the screen's size, the views
+// of a table's cells its width and their height; a shown ScrollView moves where it is asked to;
+// the screen can be turned; alerts and action sheets wait in a list until answered.
 // Tests and the phone host call Init first, then run their Forms code through Invoke/RunAsync.
 using System;
 using System.Collections.Generic;
@@ -165,6 +166,36 @@ namespace FormsPlatform
             view.Layout(bounds);
         }
 
+        /// <summary>Shows an alert of the phone's own, of no page of the app's; the task ends with the button pressed.</summary>
+        public static Task<string> Prompt(string title, string message, params string[] buttons)
+        {
+            var answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Show(new Alert(null, title, message, buttons, answer.SetResult));
+            return answer.Task;
+        }
+
+        /// <summary>
+        /// Moves the scroll view to the position, kept within its content, as the native view does
+        /// for a finger or a ScrollToAsync. Call it on the main loop.
+        /// </summary>
+        public static void Scroll(ScrollView view, double x, double y)
+        {
+            x = Math.Max(0, Math.Min(x, view.ContentSize.Width - view.Width));
+            y = Math.Max(0, Math.Min(y, view.ContentSize.Height - view.Height));
+            ((IScrollViewController)view).SetScrolledPosition(x, y);
+        }
+
+        /// <summary>Turns the phone a quarter: the screen's width and height swap, and the pages shown get its new size.</summary>
+        public static void Rotate() => Invoke(() =>
+        {
+            var info = (PhoneDeviceInfo)Device.Info;
+            info.CurrentOrientation = info.CurrentOrientation == DeviceOrientation.Portrait ? DeviceOrientation.Landscape : DeviceOrientation.Portrait;
+            var page = Application.Current?.MainPage;
+            if (page != null)
+                foreach (var shown in new[] { page }.Concat(page.Navigation.ModalStack).Concat(new[] { CurrentPage }).Distinct())
+                    LayOut(shown);
+        });
+
         /// <summary>The alerts and action sheets shown and not answered yet, oldest first.</summary>
         public static IReadOnlyList<Alert> Alerts
         {
@@ -302,6 +333,9 @@ namespace FormsPlatform
                 _shownPage = page;
                 if (page != null)
                     Enable(page);
+                // A page shown again after the screen was turned gets its new size.
+                if (page != null && page.Bounds.Size != Device.Info.ScaledScreenSize)
+                    LayOut(page);
             }
         }
 
@@ -316,15 +350,21 @@ namespace FormsPlatform
             var pages = new List<Page>();
             Enable(element, pages);
             foreach (var page in pages)
+                LayOut(page);
+        }
+
+        /// <summary>Lays out a page that fills the screen (the main page, a modal page, a page of a Shell) at the screen's size.</summary>
+        static void LayOut(Page page)
+        {
+            if (page == null || page.Parent is VisualElement)
+                return;
+            try
             {
-                try
-                {
-                    page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
-                }
-                catch (Exception e)
-                {
-                    ReportUnhandled(e);
-                }
+                page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+            }
+            catch (Exception e)
+            {
+                ReportUnhandled(e);
             }
         }
 
@@ -338,10 +378,40 @@ namespace FormsPlatform
                 // NavigationPage or tabbed page are laid out by it.
                 if (visual is Page page && !(page.Parent is VisualElement))
                     pages.Add(page);
+
+                // The native scroll view answers ScrollToAsync by moving, then tells that it is done.
+                if (visual is ScrollView scroll)
+                    ((IScrollViewController)scroll).ScrollToRequested += (sender, e) =>
+                    {
+                        Scroll(scroll, e.ScrollX, e.ScrollY);
+                        ((IScrollViewController)scroll).SendScrollFinished();
+                    };
+
+                // The native table lays out the view of each of its cells across its width.
+                if (visual is TableView table)
+                    table.SizeChanged += (sender, e) => LayOutCells(table);
             }
 
-            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+            var children = ((IElementController)element).LogicalChildren.ToList();
+            if (element is TableView cells)
+                children.AddRange(ViewsOfCells(cells));
+            foreach (var child in children)
                 Enable(child, pages);
+        }
+
+        static IEnumerable<View> ViewsOfCells(TableView table) =>
+            table.Root.SelectMany(section => section).OfType<ViewCell>().Select(cell => cell.View).Where(view => view != null);
+
+        /// <summary>Each cell's view gets the table's width and the cell's height, or else the height it asks for.</summary>
+        static void LayOutCells(TableView table)
+        {
+            foreach (var view in ViewsOfCells(table))
+            {
+                var height = ((ViewCell)view.Parent).Height;
+                if (height <= 0)
+                    height = view.Measure(table.Width, double.PositiveInfinity).Request.Height;
+                view.Layout(new Rectangle(0, 0, table.Width, height));
+            }
         }
     }
 
@@ -359,7 +429,7 @@ namespace FormsPlatform
             _answer = answer;
         }
 
-        /// <summary>The page that showed it.</summary>
+        /// <summary>The page that showed it; null for a prompt of the phone's own.</summary>
         public Page Page { get; }
 
         public string Title { get; }

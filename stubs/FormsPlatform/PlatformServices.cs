@@ -177,7 +177,7 @@ namespace FormsPlatform
         }
     }
 
-    /// <summary>A phone held upright: 360 x 640 units on a 1080 x 1920 pixel screen.</summary>
+    /// <summary>A phone held upright: 360 x 640 units on a 1080 x 1920 pixel screen; turned, width and height swap.</summary>
     sealed class PhoneDeviceInfo : DeviceInfo
     {
         public PhoneDeviceInfo()
@@ -185,9 +185,11 @@ namespace FormsPlatform
             CurrentOrientation = DeviceOrientation.Portrait;
         }
 
-        public override Size PixelScreenSize => new Size(1080, 1920);
+        bool Turned => CurrentOrientation == DeviceOrientation.Landscape;
 
-        public override Size ScaledScreenSize => new Size(360, 640);
+        public override Size PixelScreenSize => Turned ? new Size(1920, 1080) : new Size(1080, 1920);
+
+        public override Size ScaledScreenSize => Turned ? new Size(640, 360) : new Size(360, 640);
 
         public override double ScalingFactor => 3;
     }

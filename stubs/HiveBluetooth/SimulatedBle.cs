@@ -12,6 +12,7 @@
 //   "services":[{"uuid":"...", "characteristics":[{"uuid":"...",
 //     "read":"0100",                                   // value of every read; default empty
 //     "onSubscribe":["0102",""],                       // sent in order to every new subscriber
+//     "repeat":1,                                      // times onSubscribe is sent over; default 1
 //     "onWrite":["01"]                                 // sent to the subscribers after each write
 //   }]}]}]}
 //
@@ -198,6 +199,7 @@ namespace HiveBluetooth
             public Guid Uuid { get; set; }
             public string Read { get; set; }
             public List<string> OnSubscribe { get; set; }
+            public int Repeat { get; set; } = 1;
             public List<string> OnWrite { get; set; }
         }
 
@@ -356,7 +358,7 @@ namespace HiveBluetooth
                     }
                     _connection.Subscribers.Add(entry);
                 }
-                Notify(entry, _entry.OnSubscribe);
+                Notify(entry, _entry.OnSubscribe == null ? null : Enumerable.Repeat(_entry.OnSubscribe, _entry.Repeat).SelectMany(n => n).ToList());
                 return Disposable.Create(() => { lock (_connection.Subscribers) { _connection.Subscribers.Remove(entry); } });
             });
 

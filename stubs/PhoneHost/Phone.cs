@@ -3,7 +3,6 @@
 // Bluetooth radio (the simulated one), the Bluetooth enable prompt, the OS culture and the QR code
 // camera. The host program and the tests start the app through Phone.Start, so both run it alike.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using FormsPlatform;
@@ -54,14 +53,13 @@ namespace PhoneHost
         public static void Resume() => Platform.Invoke(() => App.SendResume());
     }
 
-    /// <summary>The phone's prompt to switch Bluetooth on, accepted at once: the radio goes on.</summary>
+    /// <summary>The phone's prompt to switch Bluetooth on, shown as an alert: Allow switches the radio on, Deny leaves it off.</summary>
     public sealed class BluetoothController : IBluetoothController
     {
-        public Task EnableOrShowAlert()
+        public async Task EnableOrShowAlert()
         {
-            Console.WriteLine("[bluetooth] the app asks to switch Bluetooth on: accepted");
-            Phone.Ble.State = BleAdapterState.On;
-            return Task.CompletedTask;
+            if (await Platform.Prompt("Bluetooth", "The app asks to switch Bluetooth on.", "Allow", "Deny") == "Allow")
+                Phone.Ble.State = BleAdapterState.On;
         }
     }
 
@@ -72,31 +70,28 @@ namespace PhoneHost
     }
 
     /// <summary>
-    /// The camera reading QR codes. A scan waits for what the user lets the camera read (Read), or
-    /// takes at once what was read beforehand; null is a cancelled scan.
+    /// The camera reading QR codes. A scan waits for what the user lets the open camera read (Read);
+    /// null is a cancelled scan.
     /// </summary>
     public sealed class QrCodeScanner : IQrCodeScanner
     {
         static readonly object s_gate = new object();
-        static readonly Queue<string> s_read = new Queue<string>();
         static TaskCompletionSource<string> s_open;
 
         /// <summary>The message of the open camera, or null while it is closed.</summary>
         public static string OpenMessage { get; private set; }
 
-        /// <summary>The text the camera reads next; null cancels the scan.</summary>
+        /// <summary>The text the open camera reads; null cancels the scan. Refused while no camera is open.</summary>
         public static void Read(string text)
         {
             TaskCompletionSource<string> open;
             lock (s_gate)
             {
-                open = s_open;
+                open = s_open ?? throw new InvalidOperationException("No camera is open.");
                 s_open = null;
                 OpenMessage = null;
-                if (open == null)
-                    s_read.Enqueue(text);
             }
-            open?.SetResult(text);
+            open.SetResult(text);
         }
 
         public Task<string> ScanAsync(string message)
@@ -104,8 +99,6 @@ namespace PhoneHost
             Console.WriteLine($"[camera] {message}");
             lock (s_gate)
             {
-                if (s_read.Count > 0)
-                    return Task.FromResult(s_read.Dequeue());
                 OpenMessage = message;
                 s_open = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                 return s_open.Task;

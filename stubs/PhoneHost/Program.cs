@@ -9,7 +9,8 @@
 // application data folder, so they survive a restart.
 //
 // Commands, one a line: show | tap N | press TEXT | enter LABEL VALUE | switch TEXT | slide VALUE |
-// menu TITLE | back | scan [TEXT] | bluetooth on|off | sleep | resume | wait SECONDS | quit
+// drag N PIXELS | save N FILE | menu TITLE | back | scan [TEXT] | bluetooth on|off | rotate | sleep |
+// resume | wait SECONDS | quit
 using System;
 using System.Globalization;
 using System.IO;
@@ -22,7 +23,7 @@ namespace PhoneHost
 {
     static class Program
     {
-        const string Commands = "show | tap N | press TEXT | enter LABEL VALUE | switch TEXT | slide VALUE | menu TITLE | back | scan [TEXT] | bluetooth on|off | sleep | resume | wait SECONDS | quit";
+        const string Commands = "show | tap N | press TEXT | enter LABEL VALUE | switch TEXT | slide VALUE | drag N PIXELS | save N FILE | menu TITLE | back | scan [TEXT] | bluetooth on|off | rotate | sleep | resume | wait SECONDS | quit";
 
         static int Main(string[] args)
         {
@@ -109,6 +110,17 @@ namespace PhoneHost
                 case "slide":
                     Screen.Slide(double.Parse(rest, CultureInfo.InvariantCulture));
                     break;
+                case "drag":
+                case "save":
+                    var parts = rest.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length < 2)
+                        throw new FormatException($"{command} N {(command == "drag" ? "PIXELS" : "FILE")}");
+                    var row = int.Parse(parts[0], CultureInfo.InvariantCulture);
+                    if (command == "drag")
+                        Screen.Drag(row, double.Parse(parts[1], CultureInfo.InvariantCulture));
+                    else
+                        Screen.Save(row, parts[1]);
+                    break;
                 case "menu":
                     Screen.Menu(rest);
                     break;
@@ -121,6 +133,9 @@ namespace PhoneHost
                     break;
                 case "bluetooth":
                     ble.State = rest == "off" ? BleAdapterState.Off : rest == "on" ? BleAdapterState.On : throw new FormatException("bluetooth on|off");
+                    break;
+                case "rotate":
+                    Platform.Rotate();
                     break;
                 case "sleep":
                     Phone.Sleep();

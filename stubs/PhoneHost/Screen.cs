@@ -1,14 +1,17 @@
 // Stand-in for the phone's screen and touch: shows the page on the screen as text and passes on
-// taps, button presses, typing, switches, the slider, the menu and the back button, the way the
-// Forms renderers hand them to the app. Every member runs its work on the main loop.
+// taps, button presses, typing, switches, the slider, plot drags, the menu and the back button,
+// the way the Forms renderers hand them to the app, and saves a plot as drawn. Every member runs its work on the main loop.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using FormsPlatform;
 using HivePlots;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using AutoLabel = MivaRa.Controls.AutoLabel;
 using EntryCell = MivaRa.Controls.EntryCell;
@@ -120,6 +123,31 @@ namespace PhoneHost
             ((IShellController)shell).OnFlyoutItemSelected(item);
         });
 
+        /// <summary>Drags the plot in row N by the pixels as a finger would; negative goes back to older samples.</summary>
+        public static void Drag(int number, double pixels) => Platform.Invoke(() =>
+        {
+            var scroll = Plot(number).Children.OfType<ScrollView>().Single();
+            Platform.Scroll(scroll, scroll.ScrollX + pixels, scroll.ScrollY);
+        });
+
+        /// <summary>Writes the plot in row N, as its canvas drew it last, to a PNG file.</summary>
+        public static void Save(int number, string file) => Platform.Invoke(() =>
+        {
+            var image = Plot(number).Children.OfType<SKCanvasView>().Single().LastImage
+                ?? throw new InvalidOperationException($"The plot in row {number} is not drawn.");
+            using (var png = image.Encode(SKEncodedImageFormat.Png, 100))
+                File.WriteAllBytes(file, png.ToArray());
+        });
+
+        static PlotView Plot(int number)
+        {
+            var rows = new Walker().Page().Rows;
+            if (number < 1 || number > rows.Count)
+                throw new InvalidOperationException($"There is no row {number}.");
+            return Platform.Descendants(rows[number - 1].Cell).OfType<PlotView>().FirstOrDefault()
+                ?? throw new InvalidOperationException($"Row {number} shows no plot.");
+        }
+
         /// <summary>The phone's back button; false when the app does not handle it (the phone would leave the app).</summary>
         public static bool Back() => Platform.Invoke(() => Application.Current.MainPage.SendBackButtonPressed());
 
@@ -156,7 +184,7 @@ namespace PhoneHost
             public Walker Page()
             {
                 if (Application.Current?.MainPage is Shell shell)
-                    Line(0, "menu: " + string.Join(" | ", shell.Items.Select(i => i == shell.CurrentItem ? $"*{i.Title}*" : i.Title)));
+                    Line(0, (Shell.GetFlyoutBehavior(shell.CurrentItem) == FlyoutBehavior.Locked ? "menu (locked open): " : "menu: ") + string.Join(" | ", shell.Items.Select(i => i == shell.CurrentItem ? $"*{i.Title}*" : i.Title)));
                 var page = Platform.CurrentPage;
                 if (page != null)
                 {

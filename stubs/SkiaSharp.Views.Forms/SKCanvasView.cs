@@ -1,5 +1,6 @@
-// Stand-in for SkiaSharp.Views.Forms (not served here): a Forms view that paints with SkiaSharp
-// into a raster surface of its own size and keeps the last image, so that it can be saved.
+// Stand-in for SkiaSharp.Views.Forms (not served here): a Forms view that paints with SkiaSharp,
+// on the main loop after it was asked to, into a raster surface of its own size and keeps the last
+// image, so that it can be saved.
 using System;
 using SkiaSharp;
 using Xamarin.Forms;
@@ -37,11 +38,23 @@ namespace SkiaSharp.Views.Forms
         /// <summary>The image of the last paint, or null before the view had a size.</summary>
         public SKImage LastImage { get; private set; }
 
+        bool _paintPending;
+
         /// <summary>
-        /// Paints at once into a raster surface of the view's size (one pixel a unit).
+        /// Asks for a paint, as the native view does: once on the main loop, however often it was
+        /// asked before then, into a raster surface of the view's size (one pixel a unit).
         /// </summary>
         public void InvalidateSurface()
         {
+            if (_paintPending)
+                return;
+            _paintPending = true;
+            Device.BeginInvokeOnMainThread(Paint);
+        }
+
+        void Paint()
+        {
+            _paintPending = false;
             var width = (int)Math.Ceiling(Width);
             var height = (int)Math.Ceiling(Height);
             if (width <= 0 || height <= 0)

@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Essentials, whose real work is the phone's (its netstandard build throws
 // off-phone): Preferences kept in a JSON file named by the environment variable
-// MIVARA_PREFERENCES (in memory when unset), the display orientation, Share and Launcher
+// MIVARA_PREFERENCES (in memory when unset), the display orientation of the Forms platform
+// stand-in's screen, Share and Launcher
 // printing what they are given, AppInfo read from the running app's assembly.
 using System;
 using System.Collections.Generic;
@@ -81,8 +82,9 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        /// <summary>A phone held upright.</summary>
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(DisplayOrientation.Portrait);
+        /// <summary>The orientation of the Forms platform stand-in's screen.</summary>
+        public static DisplayInfo MainDisplayInfo =>
+            new DisplayInfo(Xamarin.Forms.Device.Info?.CurrentOrientation == Xamarin.Forms.Internals.DeviceOrientation.Landscape ? DisplayOrientation.Landscape : DisplayOrientation.Portrait);
     }
 
     public static class Share

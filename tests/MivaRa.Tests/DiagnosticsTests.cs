@@ -84,10 +84,10 @@ namespace MivaRa.Tests
             var counter = (HiveCounterDevice)_app.Device("counter");
             var samples = _app.Run(() => (int)(counter.ChannelPlot[0].XMax - counter.ChannelPlot[0].XMin + 1));
 
-            // Three packets arrive on subscribing; the last one's state bits are 0x555AAA: A set on
-            // even channels (2A, 4A, ...), B on odd ones.
+            // Three packets, sent 150 times over, arrive on subscribing; the last one's state bits are
+            // 0x555AAA: A set on even channels (2A, 4A, ...), B on odd ones.
             _app.Open("counter");
-            _app.WaitUntil(() => counter.ChannelPlot[0].XMax - counter.ChannelPlot[0].XMin + 1 == samples + 3, "the photo diagnostics arrive");
+            _app.WaitUntil(() => counter.ChannelPlot[0].XMax - counter.ChannelPlot[0].XMin + 1 == samples + 450, "the photo diagnostics arrive");
             var rows = _app.Rows.Select(r => r.Text).ToList();
             var plots = _app.Find<PlotView>();
             for (var i = 0; i < 12; i++)

@@ -62,31 +62,28 @@ namespace MivaRa.Tests
         public void PlotViewScrollsBackThroughTheOverlayKeepsThePlaceAndFollowsAgainAtTheRightEnd()
         {
             // A = 0 with spikes (A = 10) at 150 and 280, one sample a pixel on 100 px: following shows
-            // 199..299, the spike at 280 in column 81. The test answers the overlay's ScrollToAsync as
-            // the native scroll view would (no renderer here moves ScrollX or raises Scrolled).
+            // 199..299, the spike at 280 in column 81.
             var data = new PlotData<Sample>(1000);
             Add(data, 0, 300, 150, 280);
             var (view, overlay) = _app.Run(() =>
             {
                 var plot = new PlotView();
-                var scroll = (IScrollViewController)plot.Children.OfType<ScrollView>().Single();
-                scroll.ScrollToRequested += (sender, e) => scroll.SetScrolledPosition(e.ScrollX, e.ScrollY);
                 Platform.Show(plot, new Rectangle(0, 0, 100, 100));
                 plot.Source = data.GetSource(data.GetSeries(s => s.ValueA, Color.Blue));
-                return (plot, (ScrollView)scroll);
+                return (plot, plot.Children.OfType<ScrollView>().Single());
             });
             Assert.Equal(new[] { 280 - 199 }, Spikes(view));
 
             // The user drags back 100 px: 99..199. New samples (a spike at 305) leave the window there; the
             // scroll view takes their width once the drag is committed (1 s after its last event).
-            _app.Run(() => ((IScrollViewController)overlay).SetScrolledPosition(overlay.ScrollX - 100, 0));
+            _app.Run(() => Platform.Scroll(overlay, overlay.ScrollX - 100, 0));
             Assert.Equal(new[] { 150 - 99 }, Spikes(view));
             Add(data, 300, 310, 305);
             _app.WaitUntil(() => overlay.ContentSize.Width == 309, "the drag is committed");
             Assert.Equal(new[] { 150 - 99 }, Spikes(view));
 
             // Dragged to the right end it follows again: 209..309, then 219..319.
-            _app.Run(() => ((IScrollViewController)overlay).SetScrolledPosition(overlay.ContentSize.Width - 100, 0));
+            _app.Run(() => Platform.Scroll(overlay, overlay.ContentSize.Width - 100, 0));
             Assert.Equal(new[] { 280 - 209, 305 - 209 }, Spikes(view));
             Add(data, 310, 320);
             Assert.Equal(new[] { 280 - 219, 305 - 219 }, Spikes(view));

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using HiveBluetooth;
 using MivaRa.Devices;
 using MivaRa.Views;
 using PhoneHost;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 1, the start: the shell, the culture, and the scan following the app's lifecycle.</summary>
+    /// <summary>Job 1, the start: the shell, the culture, and the scan following the app's lifecycle and the phone's Bluetooth.</summary>
     [Collection("App")]
     public sealed class StartTests
     {
@@ -49,6 +50,34 @@ namespace MivaRa.Tests
             Assert.False(_app.IsScanning);
             Phone.Resume();
             _app.WaitUntil(() => _app.IsScanning, "the scan runs again");
+        }
+
+        [Fact]
+        public void BluetoothOffStopsTheScanAndThePromptSwitchesItOnOnlyWhenAllowed()
+        {
+            _app.GoHome();
+            _app.WaitUntil(() => _app.IsScanning, "the scan runs");
+
+            // Off: the scan stops and the app asks to switch Bluetooth on, once while it asks.
+            _app.Ble.State = BleAdapterState.Off;
+            _app.WaitForAlert("Bluetooth");
+            Assert.False(_app.IsScanning);
+            Phone.Sleep();
+            Phone.Resume();
+            Assert.Single(_app.Alerts);
+
+            // Denied, it stays off and nothing scans, until the user switches it on.
+            _app.Answer("Deny", "Bluetooth");
+            Assert.Equal(BleAdapterState.Off, _app.Ble.State);
+            Assert.False(_app.IsScanning);
+            _app.Ble.State = BleAdapterState.On;
+            _app.WaitUntil(() => _app.IsScanning, "the scan runs once Bluetooth is on");
+
+            // Allowed, the prompt switches it on.
+            _app.Ble.State = BleAdapterState.Off;
+            _app.Answer("Allow", "Bluetooth");
+            Assert.Equal(BleAdapterState.On, _app.Ble.State);
+            _app.WaitUntil(() => _app.IsScanning, "the scan runs after Allow");
         }
     }
 }
