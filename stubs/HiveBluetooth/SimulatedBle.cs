@@ -79,6 +79,13 @@ namespace HiveBluetooth
             lock (_outOfRange) { if (inRange) { _outOfRange.Remove(uuid); } else { _outOfRange.Add(uuid); } }
         }
 
+        /// <summary>The device sends this manufacturer data (hex) from its next advert on; null goes back to the file's advert.</summary>
+        public void SetAdvert(Guid uuid, string manufacturerData)
+        {
+            var device = _devices.Single(d => d.Uuid == uuid);
+            device.Advert = new Advertisement(device, device.Entry.Rssi, manufacturerData == null ? device.Entry.Advert ?? new AdvertEntry() : new AdvertEntry { ManufacturerData = manufacturerData });
+        }
+
         /// <summary>Switching it (the phone's Bluetooth on or off) sends the adapter to every WhenAdapterChanges subscriber.</summary>
         public BleAdapterState State
         {
@@ -221,7 +228,7 @@ namespace HiveBluetooth
             public SimulatedBle Ble { get; }
             public DeviceEntry Entry { get; }
             public string Name { get; }
-            public Advertisement Advert { get; }
+            public Advertisement Advert { get; set; }
 
             public Guid Uuid => Entry.Uuid;
 

@@ -15,10 +15,12 @@ using Newtonsoft.Json.Linq;
 using PhoneHost;
 using Xamarin.Forms;
 using Xunit;
+using Xunit.Sdk;
 using Device = MivaRa.Devices.Device;
 
 // One app per test run: its tests must not run side by side.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: MivaRa.Tests.FailOnMainLoopError]
 
 namespace MivaRa.Tests
 {
@@ -26,6 +28,17 @@ namespace MivaRa.Tests
     [CollectionDefinition("App")]
     public sealed class AppCollection : ICollectionFixture<AppFixture>
     {
+    }
+
+    /// <summary>Fails the test during which an exception reached the main loop: on a phone it would close the app.</summary>
+    public sealed class FailOnMainLoopErrorAttribute : BeforeAfterTestAttribute
+    {
+        public override void After(MethodInfo methodUnderTest)
+        {
+            var errors = AppFixture.TakeMainLoopErrors();
+            if (errors.Length > 0)
+                throw new AggregateException("An exception reached the main loop.", errors);
+        }
     }
 
     /// <summary>
@@ -47,6 +60,8 @@ namespace MivaRa.Tests
     {
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
 
+        static readonly List<Exception> s_mainLoopErrors = new List<Exception>();
+
         readonly Process _server;
         readonly List<string> _serverLog = new List<string>();
         readonly Dictionary<string, Guid> _deviceIds;
@@ -54,6 +69,12 @@ namespace MivaRa.Tests
         public AppFixture()
         {
             Environment.SetEnvironmentVariable("MIVARA_PREFERENCES", null);
+            Platform.UnhandledException += error =>
+            {
+                Console.Error.WriteLine($"[main loop] unhandled: {error}");
+                lock (s_mainLoopErrors)
+                    s_mainLoopErrors.Add(error);
+            };
 
             var root = RepositoryRoot();
             var port = FreePort();
@@ -77,6 +98,17 @@ namespace MivaRa.Tests
             {
             }
             _server.Dispose();
+        }
+
+        /// <summary>The exceptions that reached the main loop since the last call.</summary>
+        public static Exception[] TakeMainLoopErrors()
+        {
+            lock (s_mainLoopErrors)
+            {
+                var errors = s_mainLoopErrors.ToArray();
+                s_mainLoopErrors.Clear();
+                return errors;
+            }
         }
 
         /// <summary>The devices file the radio plays, a copy of stubs/devices.json.</summary>

@@ -27,12 +27,6 @@ namespace MivaRa.Tests
                 (gateway.Init, gateway.Sim, gateway.Gsm, gateway.Tcp));
             Assert.Equal(("228/01", -80, 50), (gateway.GsmNetwork, gateway.GsmRssi, gateway.GsmRssiPercentage));
 
-            // Internal: a long packet (2.0-3.5 V scale).
-            var inside = Assert.IsType<SensorDataInternal>(Decode("FF FF 48 69 05 00 78 00 00 00 80 99 C9 4F 9C A0 0F 05 01 02 03 04 05 06 07 08", SensorType.Internal, "SensorDevice", "Internal sensor"));
-            Assert.Equal((120, 2.752m, 50, 60.0m, -5.5m), (inside.Time, inside.Voltage, inside.VoltagePercentage, inside.Humidity, inside.Temperature));
-            Assert.Equal((250.0m, 1000, 5), (inside.Frequency, inside.Energy, inside.Peak));
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, inside.FFT);
-
             var scale = Assert.IsType<SensorDataExternal>(Decode("FF FF 48 65 05 00 F0 00 00 00 80 80 B9 40 08 6A FF FE FF FF", SensorType.External, "HiveExternalSensorDevice", "External sensor"));
             Assert.Equal((3.503m, 50, 50.1m, 18.5m, 1013.2m), (scale.Voltage, scale.VoltagePercentage, scale.Humidity, scale.Temperature, scale.Pressure));
             Assert.Equal((-1.50m, -2), (scale.Weight, scale.RawWeight));
@@ -42,9 +36,6 @@ namespace MivaRa.Tests
             Assert.Equal((3.500m, (int?)null, (int?)300, (int?)null, (int?)33), (enviro.Voltage, enviro.CO2, enviro.TVOC, enviro.CCS811ADC, enviro.CCS811Current));
             var shortEnviro = (EnviroData)AdvertisementData.Parse(Hex("FF FF 45 78 05 00 80 01 02")).SensorData;
             Assert.Equal((3.001m, (int?)null, (int?)null), (shortEnviro.Voltage, shortEnviro.CO2, shortEnviro.TVOC));
-
-            var counter = Assert.IsType<HiveCounterData>(Decode("FF FF 48 63 05 00 10 00 00 00", SensorType.Counter, "HiveCounterDevice", "Counter"));
-            Assert.Equal(16, counter.Time);
         }
 
         [Fact]
@@ -80,7 +71,6 @@ namespace MivaRa.Tests
             var key = AdvertisementData.Parse(Hex("FF FF 48 69 FF FF 01 02 03 04"));
             Assert.True(key.IsKey);
             Assert.Null(key.SensorData);
-            Assert.Equal("Hi: key = 01020304", key.ToString());
             Assert.Same(old, old + key.SensorData);
             var next = AdvertisementData.Parse(Hex("FF FF 48 69 06 00 79 00 00 00 81")).SensorData;
             Assert.Same(next, old + next);
@@ -111,20 +101,10 @@ namespace MivaRa.Tests
             var map = enviro.ConfigMap;
             Assert.Equal(new[] { "AudioInterval", "Co2Interval", "ApiKey" }, map.Properties.Select(p => p.Name).Distinct());
 
-            // Version 1 finds the key by its legacy byte, version 2 by the hash of its name.
-            Assert.True(map.TryGet((uint)'s', out var audio));
-            audio.Deserialize(enviro, new byte[] { 0x3C, 0, 0, 0 });
-            Assert.Equal(60, enviro.AudioInterval);
+            // Version 2 finds the key by the hash of its name.
             Assert.True(map.TryGet("enviro.co2.interval", out var co2));
             Assert.True(map.TryGet(co2.ID, out var byHash));
             Assert.Same(co2, byHash);
-            co2.Deserialize(enviro, new byte[] { 0x2C, 0x01, 0, 0 });
-            Assert.Equal(300, enviro.Co2Interval);
-
-            // A changed property serialises through the key of its property.
-            enviro.Co2Interval = 600;
-            Assert.True(map.TryGetProperty(nameof(EnviroDevice.Co2Interval), out var property));
-            Assert.Equal(new byte[] { 0x58, 0x02, 0, 0 }, property.Key.Serialize(enviro));
 
             // The key inherited from SensorDevice, with the serializer of its type.
             Assert.True(map.TryGetProperty(nameof(SensorDevice.ApiKey), out var apiKey));

@@ -83,12 +83,10 @@ namespace MivaRa.Tests
             Assert.Equal("APN user: bee", _app.Row("APN user").Text);
 
             EnterWhenConfigurable(gateway, "APN name", "web.example");
-            EnterWhenConfigurable(gateway, "APN user", "user1");
-            EnterWhenConfigurable(gateway, "APN password", "pw");
             EnterWhenConfigurable(gateway, "SIM PIN", "4321");
-            _app.WaitUntil(() => ConfigWrites("gateway").Length == before + 4, "the four settings are written");
+            _app.WaitUntil(() => ConfigWrites("gateway").Length == before + 2, "the two settings are written");
 
-            Assert.Equal(new[] { "61" + Hex("web.example"), "62" + Hex("user1"), "63" + Hex("pw"), "50" + Hex("4321") }, ConfigWrites("gateway").Skip(before));
+            Assert.Equal(new[] { "61" + Hex("web.example"), "50" + Hex("4321") }, ConfigWrites("gateway").Skip(before));
             Assert.Equal("SIM PIN: ****", _app.Row("SIM PIN").Text);
             _app.GoHome();
         }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using MivaRa.Controls;
-using MivaRa.Devices.Data;
 using MivaRa.Views;
 using Xamarin.Forms;
 using Xunit;
@@ -44,12 +42,10 @@ namespace MivaRa.Tests
                 Assert.Contains(shows, row.Text);
                 Assert.DoesNotContain("(!)", row.Text);
             }
-            // The gateway's states through EnumTranslator; it reports no warnings, so no warnings row.
+            // The gateway's states through EnumTranslator; it reports no warnings, so the row ends with its address.
             var gateway = _app.Rows.Single(r => r.Cell.BindingContext == _app.Device("gateway"));
             Assert.Contains("Modem  OK  SIM  OK  GSM  OK  TCP  OK", gateway.Text);
-            var warnings = _app.Run(() => WarningsLabel(((ViewCell)gateway.Cell).View));
-            Assert.Equal(0, _app.Run(() => Grid.GetRow(warnings)));
-            Assert.True(string.IsNullOrEmpty(_app.Run(() => warnings.Text)));
+            Assert.EndsWith("Address  0100000000C0", gateway.Text);
         }
 
         [Fact]
@@ -76,24 +72,26 @@ namespace MivaRa.Tests
         [Fact]
         public void GatewayCellShowsNoBatteryWithoutVoltageAndListsItsWarnings()
         {
-            // The gateway's advert payload with no voltage (0 mV), SIM not inserted and a GPRS error.
-            var data = SensorData.Create<GatewayData>(new byte[] { 0x00, 0x40, 0x08, 0x44, 0xE4, 0x04, 0x00, 0xB9 });
-            var (text, row, warnings) = _app.Run(() =>
+            _app.GoHome();
+            var gateway = _app.Device("gateway");
+            string Row() => _app.Rows.Single(r => r.Cell.BindingContext == gateway).Text;
+            try
             {
-                var cell = new GatewayCell { BindingContext = new { Data = data } };
-                var label = WarningsLabel(cell);
-                var grid = (Grid)label.Parent;
-                var shown = string.Join("  ", grid.Children.OfType<AutoLabel>().Select(l => l.Text + (l.Warning ? " (!)" : "")).Where(t => !string.IsNullOrEmpty(t)));
-                return (shown, Grid.GetRow(label), label.Text);
-            });
-
-            Assert.Contains("Voltage  -  Voltage  -  Pressure  1013.2 hPa", text);
-            Assert.Contains("Modem  OK  SIM (!)  Not inserted (!)  GSM  OK  TCP (!)  GPRS error (!)", text);
-            Assert.Equal(10, row);
-            Assert.Equal(new[] { "No connection to the server", "SIM card problem" }, warnings.Split('\n').OrderBy(w => w, StringComparer.Ordinal));
+                // The gateway advertises no voltage (0 mV), SIM not inserted and a GPRS error.
+                _app.Ble.SetAdvert(gateway.BleDevice.Uuid, "FF FF 2A 47 05 00 00 40 08 44 E4 04 00 B9");
+                _app.WaitUntil(() => Row().Contains("Not inserted"), "the gateway shows its new advert");
+                var text = Row();
+                Assert.Contains("Voltage  -  Voltage  -  Pressure  1013.2 hPa", text);
+                Assert.Contains("Modem  OK  SIM (!)  Not inserted (!)  GSM  OK  TCP (!)  GPRS error (!)", text);
+                // The warnings row, after the address.
+                var warnings = text.Substring(text.IndexOf("Address  0100000000C0  ", StringComparison.Ordinal) + 23).Split('\n');
+                Assert.Equal(new[] { "No connection to the server", "SIM card problem" }, warnings.OrderBy(w => w, StringComparer.Ordinal));
+            }
+            finally
+            {
+                _app.Ble.SetAdvert(gateway.BleDevice.Uuid, null);
+            }
+            _app.WaitUntil(() => Row().EndsWith("Address  0100000000C0"), "the gateway shows its own advert again");
         }
-
-        /// <summary>The cell's last row: the red label listing the warnings.</summary>
-        static Label WarningsLabel(View cell) => ((Grid)((StackLayout)((ContentView)cell).Content).Children[0]).Children.OfType<Label>().Single(l => !(l is AutoLabel));
     }
 }
