@@ -1,6 +1,7 @@
 // Stand-in for the phone's screen and touch: shows the page on the screen as text and passes on
 // taps, button presses, typing, switches, the slider, plot drags, the menu and the back button,
-// the way the Forms renderers hand them to the app, and saves a plot as drawn. Every member runs its work on the main loop.
+// the way the Forms renderers hand them to the app, and saves a plot as drawn. Every member runs
+// its work on the main loop.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
