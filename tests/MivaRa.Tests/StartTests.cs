@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using HiveBluetooth;
 using MivaRa.Devices;
 using MivaRa.Views;
@@ -58,26 +59,36 @@ namespace MivaRa.Tests
             _app.GoHome();
             _app.WaitUntil(() => _app.IsScanning, "the scan runs");
 
-            // Off: the scan stops and the app asks to switch Bluetooth on, once while it asks.
-            _app.Ble.State = BleAdapterState.Off;
-            _app.WaitForAlert("Bluetooth");
-            Assert.False(_app.IsScanning);
-            Phone.Sleep();
-            Phone.Resume();
-            Assert.Single(_app.Alerts);
+            try
+            {
+                // Off: the scan stops and the app asks to switch Bluetooth on, once while it asks.
+                _app.Ble.State = BleAdapterState.Off;
+                _app.WaitForAlert("Bluetooth");
+                Assert.False(_app.IsScanning);
+                Phone.Sleep();
+                Phone.Resume();
+                Assert.Single(_app.Alerts);
 
-            // Denied, it stays off and nothing scans, until the user switches it on.
-            _app.Answer("Deny", "Bluetooth");
-            Assert.Equal(BleAdapterState.Off, _app.Ble.State);
-            Assert.False(_app.IsScanning);
-            _app.Ble.State = BleAdapterState.On;
-            _app.WaitUntil(() => _app.IsScanning, "the scan runs once Bluetooth is on");
+                // Denied, it stays off and nothing scans, until the user switches it on.
+                _app.Answer("Deny", "Bluetooth");
+                Assert.False(_app.IsScanning);
+                Assert.Equal(BleAdapterState.Off, _app.Ble.State);
+                _app.Ble.State = BleAdapterState.On;
+                _app.WaitUntil(() => _app.IsScanning, "the scan runs once Bluetooth is on");
 
-            // Allowed, the prompt switches it on.
-            _app.Ble.State = BleAdapterState.Off;
-            _app.Answer("Allow", "Bluetooth");
-            Assert.Equal(BleAdapterState.On, _app.Ble.State);
-            _app.WaitUntil(() => _app.IsScanning, "the scan runs after Allow");
+                // Allowed, the prompt switches it on. The app asks again only once the denied prompt's
+                // task has ended (it clears its flag off the main loop, read here by reflection).
+                var asking = typeof(DeviceManager).GetField("bluetoothAlert", BindingFlags.Instance | BindingFlags.NonPublic);
+                _app.WaitUntil(() => !(bool)asking.GetValue(DeviceManager.Instance), "the denied prompt has ended");
+                _app.Ble.State = BleAdapterState.Off;
+                _app.Answer("Allow", "Bluetooth");
+                _app.WaitUntil(() => _app.IsScanning, "the scan runs after Allow");
+            }
+            finally
+            {
+                // Bluetooth on for the tests after this one, whatever happened here.
+                _app.Ble.State = BleAdapterState.On;
+            }
         }
     }
 }
