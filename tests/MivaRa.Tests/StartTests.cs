@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using FormsPlatform;
 using HiveBluetooth;
 using MivaRa.Devices;
 using MivaRa.Views;
@@ -34,6 +35,12 @@ namespace MivaRa.Tests
             var culture = DependencyService.Get<IOsCulture>().GetCultureName();
             Assert.Equal(culture, CultureInfo.DefaultThreadCurrentCulture?.Name);
             Assert.Equal(culture, CultureInfo.DefaultThreadCurrentUICulture?.Name);
+
+            // Turned to landscape, the shell locks its menu open; upright again, the menu slides in.
+            Platform.Rotate();
+            Assert.StartsWith("menu (locked open): ", _app.Screen);
+            Platform.Rotate();
+            Assert.StartsWith("menu: ", _app.Screen);
 
             // SendStart: the scan runs and the nine devices of the file show, strongest first.
             _app.WaitUntil(() => DeviceManager.Instance.DisplayedDevices.Count() == 9, "the nine devices show");
