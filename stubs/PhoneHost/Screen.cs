@@ -50,10 +50,7 @@ namespace PhoneHost
         /// <summary>Taps row N of a list or table.</summary>
         public static void Tap(int number) => Platform.Invoke(() =>
         {
-            var rows = new Walker().Page().Rows;
-            if (number < 1 || number > rows.Count)
-                throw new InvalidOperationException($"There is no row {number}.");
-            var row = rows[number - 1];
+            var row = RowAt(number);
             if (!row.Cell.IsEnabled)
                 throw new InvalidOperationException($"Row {number} is disabled.");
             if (row.List != null)
@@ -140,13 +137,17 @@ namespace PhoneHost
                 File.WriteAllBytes(file, png.ToArray());
         });
 
-        static PlotView Plot(int number)
+        static PlotView Plot(int number) =>
+            Platform.Descendants(RowAt(number).Cell).OfType<PlotView>().FirstOrDefault()
+                ?? throw new InvalidOperationException($"Row {number} shows no plot.");
+
+        /// <summary>Row N of the current page, as Show numbers it.</summary>
+        static Row RowAt(int number)
         {
             var rows = new Walker().Page().Rows;
             if (number < 1 || number > rows.Count)
                 throw new InvalidOperationException($"There is no row {number}.");
-            return Platform.Descendants(rows[number - 1].Cell).OfType<PlotView>().FirstOrDefault()
-                ?? throw new InvalidOperationException($"Row {number} shows no plot.");
+            return rows[number - 1];
         }
 
         /// <summary>The phone's back button; false when the app does not handle it (the phone would leave the app).</summary>
