@@ -186,7 +186,7 @@ namespace HivePlots
 
                 if(iMin >= iMax)
                 {
-                    break; // bail out if can't paint
+                    continue; // skip a series that can't be painted
                 }
 
                 var pointsFinal = new SKPoint[iMax - iMin + 1];

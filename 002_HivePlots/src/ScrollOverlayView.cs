@@ -250,16 +250,17 @@ namespace HivePlots
 
         /// <summary>
         /// Re-lays out so the placeholder remeasures to the new virtual size. It then jumps,
-        /// without animation, to the displayed position in pixels.
+        /// without animation, to the displayed position in pixels, and counts as updating until
+        /// the scroll view has moved, since its Scrolled event may come on a later turn.
         /// </summary>
-        void UpdateScrollView()
+        async void UpdateScrollView()
         {
             _updating = true;
 
             try
             {
                 LayoutChildren(0, 0, _size.Width, _size.Height);
-                ScrollToAsync(
+                await ScrollToAsync(
                     (_displayedBounds.X - _virtualBounds.X) * _scale,
                     (_displayedBounds.Y - _virtualBounds.Y) * _scale, false);
             }

@@ -2,8 +2,9 @@
 // phone; no renderer is rebuilt): one main-loop thread for main-thread calls, timers and awaits;
 // what the screen shows counts as platform-enabled (the main page, the current page, whatever is
 // added to the running Application's tree) and pages shown whole get the screen's size, the views
-// of a table's cells its width and their height; a shown ScrollView moves where it is asked to;
-// the screen can be turned; alerts and action sheets wait in a list until answered.
+// of a table's cells its width and their height; a shown ScrollView moves where it is asked to, a
+// turn of the main loop later; the screen can be turned; alerts and action sheets wait in a list
+// until answered.
 // Tests and the phone host call Init first, then run their Forms code through Invoke/RunAsync.
 using System;
 using System.Collections.Generic;
@@ -379,13 +380,23 @@ namespace FormsPlatform
                 if (visual is Page page && !(page.Parent is VisualElement))
                     pages.Add(page);
 
-                // The native scroll view answers ScrollToAsync by moving, then tells that it is done.
+                // The native scroll view answers ScrollToAsync after the layout pass, on a later turn
+                // of the main loop: it moves to the position last asked, then tells that it is done.
                 if (visual is ScrollView scroll)
+                {
+                    ScrollToRequestedEventArgs asked = null;
                     ((IScrollViewController)scroll).ScrollToRequested += (sender, e) =>
                     {
-                        Scroll(scroll, e.ScrollX, e.ScrollY);
-                        ((IScrollViewController)scroll).SendScrollFinished();
+                        if (asked == null)
+                            _loop.Post(() =>
+                            {
+                                Scroll(scroll, asked.ScrollX, asked.ScrollY);
+                                asked = null;
+                                ((IScrollViewController)scroll).SendScrollFinished();
+                            });
+                        asked = e;
                     };
+                }
 
                 // The native table lays out the view of each of its cells across its width.
                 if (visual is TableView table)

@@ -56,6 +56,12 @@ namespace MivaRa.Tests
             image = _app.Run(() => Image(view));
             Assert.Equal((Red, Blue), (image.GetPixel(150, 50), image.GetPixel(150, 91)));
             Assert.Contains(Red, Enumerable.Range(10, 30).Select(y => image.GetPixel(199, y)));
+
+            // A series without two points in the window is left out; the series after it are drawn.
+            var none = new PlotData<Sample>(100);
+            _app.Run(() => view.Source = new PlotSource<Sample>(data, new[] { none.GetSeries(s => s.ValueB, Color.Red), data.GetSeries(s => s.ValueA, Color.Blue) }));
+            image = _app.Run(() => Image(view));
+            Assert.Contains(Blue, Pixels(image, 100, 200));
         }
 
         [Fact]
@@ -73,14 +79,17 @@ namespace MivaRa.Tests
                 return (plot, plot.Children.OfType<ScrollView>().Single());
             });
             Assert.Equal(new[] { 280 - 199 }, Spikes(view));
+            // A new sample moves it on to 200..300: the scroll view's own jump, made a turn later, is no drag.
+            Add(data, 300, 301);
+            Assert.Equal(new[] { 280 - 200 }, Spikes(view));
 
-            // The user drags back 100 px: 99..199. New samples (a spike at 305) leave the window there; the
+            // The user drags back 100 px: 100..200. New samples (a spike at 305) leave the window there; the
             // scroll view takes their width once the drag is committed (1 s after its last event).
             _app.Run(() => Platform.Scroll(overlay, overlay.ScrollX - 100, 0));
-            Assert.Equal(new[] { 150 - 99 }, Spikes(view));
-            Add(data, 300, 310, 305);
+            Assert.Equal(new[] { 150 - 100 }, Spikes(view));
+            Add(data, 301, 310, 305);
             _app.WaitUntil(() => overlay.ContentSize.Width == 309, "the drag is committed");
-            Assert.Equal(new[] { 150 - 99 }, Spikes(view));
+            Assert.Equal(new[] { 150 - 100 }, Spikes(view));
 
             // Dragged to the right end it follows again: 209..309, then 219..319.
             _app.Run(() => Platform.Scroll(overlay, overlay.ContentSize.Width - 100, 0));
