@@ -73,11 +73,18 @@ namespace HiveBluetooth
         /// <summary>Raised on the writer's thread for each write, as it is made.</summary>
         public event EventHandler<BleWrite> Written;
 
-        /// <summary>A device out of range sends no adverts until it is back in range.</summary>
+        /// <summary>A device out of range sends no adverts and takes no connection until it is back in range; its open connections drop.</summary>
         public void SetInRange(Guid uuid, bool inRange)
         {
             lock (_outOfRange) { if (inRange) { _outOfRange.Remove(uuid); } else { _outOfRange.Add(uuid); } }
+            if (inRange) { return; }
+            var connections = _devices.Single(d => d.Uuid == uuid).Connections;
+            Connection[] open;
+            lock (connections) { open = connections.ToArray(); }
+            foreach (var connection in open) { connection.DisconnectAsync(); }
         }
+
+        bool InRange(Guid uuid) { lock (_outOfRange) { return !_outOfRange.Contains(uuid); } }
 
         /// <summary>The device sends this manufacturer data (hex) from its next advert on; null goes back to the file's advert.</summary>
         public void SetAdvert(Guid uuid, string manufacturerData)
@@ -230,12 +237,15 @@ namespace HiveBluetooth
             public string Name { get; }
             public Advertisement Advert { get; set; }
 
+            /// <summary>The connections made to it and not closed yet.</summary>
+            public readonly List<Connection> Connections = new List<Connection>();
+
             public Guid Uuid => Entry.Uuid;
 
             public byte[] HardwareAddress { get; set; }
 
             public Task<IBleConnection> ConnectAsync(int timeoutMilliseconds) =>
-                Complete(() => Entry.Connectable ? new Connection(this) : (IBleConnection)null);
+                Complete(() => Entry.Connectable && Ble.InRange(Uuid) ? new Connection(this) : (IBleConnection)null);
 
             public void InvalidateServiceCache() { }
         }
@@ -265,7 +275,11 @@ namespace HiveBluetooth
             readonly SimDevice _device;
             List<IBleService> _services;
 
-            public Connection(SimDevice device) { _device = device; }
+            public Connection(SimDevice device)
+            {
+                _device = device;
+                lock (device.Connections) { device.Connections.Add(this); }
+            }
 
             /// <summary>Every notification subscription made on this connection and still open.</summary>
             public readonly List<(IObserver<byte[]> Observer, SynchronizationContext Context, Characteristic Characteristic)> Subscribers = new List<(IObserver<byte[]>, SynchronizationContext, Characteristic)>();
@@ -285,6 +299,7 @@ namespace HiveBluetooth
             public Task DisconnectAsync()
             {
                 (IObserver<byte[]>, SynchronizationContext, Characteristic)[] subscribers;
+                lock (_device.Connections) { _device.Connections.Remove(this); }
                 lock (Subscribers) {
                     Closed = true;
                     subscribers = Subscribers.ToArray();

@@ -16,7 +16,8 @@ namespace MivaRa.Tests
 {
     /// <summary>
     /// Jobs 10, 11 and 12, the app against the back end (stubs/ApiServer, seed.json): the firmware
-    /// update through the firmware cell, the sensor lookup and the assign wizard, the admin login.
+    /// update through the firmware cell (and one the range tester cannot take), the sensor lookup
+    /// and the assign wizard, the admin login.
     /// The server store lives for the whole run, so each test uses devices no other test here
     /// changes: the internal sensor for the lookup and the firmware, the scale for the moves, the
     /// counter for the new hive.
@@ -210,6 +211,35 @@ namespace MivaRa.Tests
 
             // 160-byte chunks; one acknowledged write per 2048-byte sector, 256 bytes ahead of it.
             Assert.Equal(new[] { 11, 24 }, data.Select((w, i) => w.WithResponse ? i : -1).Where(i => i >= 0));
+            _app.GoHome();
+        }
+
+        [Fact]
+        public void FirmwareUpdateOfADeviceWithoutOtaControlFailsAndItsPageConnectsItAgain()
+        {
+            // The range tester's firmware takes no update over the air.
+            var tester = _app.Open("rangetest");
+            var start = _app.Writes("rangetest").Count;
+            var states = new List<DeviceState>();
+            PropertyChangedEventHandler record = (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Device.StateDisplay))
+                    states.Add(tester.State);
+            };
+            _app.Run(() =>
+            {
+                tester.PropertyChanged += record;
+                tester.UpdateFirmware(new byte[16]);
+            });
+            try
+            {
+                _app.WaitUntil(() => states.SkipWhile(s => s != DeviceState.Failed).Contains(DeviceState.Connected), "the update fails and the tester connects again");
+            }
+            finally
+            {
+                _app.Run(() => tester.PropertyChanged -= record);
+            }
+            Assert.DoesNotContain(_app.Writes("rangetest").Skip(start), w => w.Service == OtaService);
             _app.GoHome();
         }
 

@@ -10,10 +10,11 @@ using EntryCell = MivaRa.Controls.EntryCell;
 namespace MivaRa.Tests
 {
     /// <summary>
-    /// Jobs 3 to 5: a device page opens by a tap, connects while shown and disconnects on back;
-    /// the gateway's and the enviro sensor's settings and the scale calibration reach the device
-    /// as configuration writes. The app's gateway and enviro objects keep the values written here
-    /// until their next connection reads the device's own configuration again.
+    /// Jobs 3 to 5: a device page opens by a tap, connects while shown (again after its link
+    /// drops) and disconnects on back; the gateway's and the enviro sensor's settings and the
+    /// scale calibration reach the device as configuration writes. The app's gateway and enviro
+    /// objects keep the values written here until their next connection reads the device's own
+    /// configuration again.
     /// </summary>
     [Collection("App")]
     public sealed class DevicePageTests
@@ -63,6 +64,33 @@ namespace MivaRa.Tests
             _app.Tap(_app.Rows.Single(r => r.Cell.BindingContext == _app.Device("unknown")).Number);
             Assert.IsType<ScanPage>(_app.CurrentPage);
             Assert.False(_app.Device("unknown").Focused);
+        }
+
+        [Fact]
+        public void ALinkDroppedAlsoDuringASettingWriteIsConnectedAgainOnceTheDeviceIsBackInRange()
+        {
+            var gateway = _app.Open("gateway");
+            foreach (var enter in new Action[] { () => { }, () => _app.Enter("APN name", "web.example") })
+            {
+                _app.WaitUntil(() => gateway.Configurable && gateway.State == DeviceState.Connected, "the gateway can be configured");
+                try
+                {
+                    // Out of range the link drops (the second time as an entry's write goes out): the
+                    // page connects the gateway again, which fails until it is back.
+                    _app.Run(() =>
+                    {
+                        _app.Ble.SetInRange(gateway.BleDevice.Uuid, false);
+                        enter();
+                    });
+                    _app.WaitUntil(() => gateway.State == DeviceState.Failed, "the gateway cannot be connected");
+                }
+                finally
+                {
+                    _app.Ble.SetInRange(gateway.BleDevice.Uuid, true);
+                }
+            }
+            _app.WaitUntil(() => gateway.State == DeviceState.Connected, "the gateway is connected again");
+            _app.GoHome();
         }
 
         [Fact]

@@ -117,6 +117,25 @@ namespace MivaRa.Tests
             Assert.Equal(new byte[] { 5 }, LastWrite("gateway", DiagnosticReport));
             Assert.Equal(DeviceState.Connected, gateway.State);
 
+            // The link drops during a download: the report ends, with an error.
+            Task<DiagnosticReport> cut;
+            try
+            {
+                cut = _app.RunAsync(() =>
+                {
+                    var download = gateway.GetDiagnosticsAsync(0x05);
+                    _app.Ble.SetInRange(gateway.BleDevice.Uuid, false);
+                    return download;
+                });
+                Assert.Same(cut, await Task.WhenAny(cut, Task.Delay(AppFixture.Timeout)));
+            }
+            finally
+            {
+                _app.Ble.SetInRange(gateway.BleDevice.Uuid, true);
+            }
+            Assert.NotNull(cut.Result.Error);
+            Assert.Empty(cut.Result.Blocks);
+
             // Not connected: no report.
             _app.GoHome();
             _app.WaitUntil(() => gateway.State == DeviceState.Disconnected, "the gateway disconnects");

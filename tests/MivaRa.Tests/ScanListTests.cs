@@ -1,12 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MivaRa.Views;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 2, the scan list: one cell per device type with its decoded advert data, a device lost after 30 s without adverts (the RSSI order is StartTests').</summary>
+    /// <summary>Job 2, the scan list: one cell per device type with its decoded advert data, a device lost after 30 s without adverts, and kept while its page shows (the RSSI order is StartTests').</summary>
     [Collection("App")]
     public sealed class ScanListTests
     {
@@ -67,6 +69,43 @@ namespace MivaRa.Tests
             }
             _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext == device), "the device is listed again");
             Assert.NotEqual(MivaRa.Devices.DeviceState.Lost, device.State);
+        }
+
+        [Fact]
+        public void DeviceLostWhileItsPageShowsIsListedUntilBack()
+        {
+            _app.GoHome();
+            var device = _app.Device("rangetest");
+            _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext == device), "the device is listed");
+            try
+            {
+                // Out of range, its page cannot connect it, and without adverts it is lost.
+                _app.Ble.SetInRange(device.BleDevice.Uuid, false);
+                _app.Tap(_app.Rows.First(r => r.Cell.BindingContext == device).Number);
+                _app.WaitUntil(() => device.State == MivaRa.Devices.DeviceState.Lost, "the device is lost", TimeSpan.FromSeconds(45));
+                Assert.Contains(device, _app.Run(() => MivaRa.Devices.DeviceManager.Instance.Devices.ToList()));
+
+                // Back leaves it to the list, which drops it (the Shell logs a failed navigation as a warning).
+                var shellWarnings = new List<string>();
+                var log = new DelegateLogListener((category, message) => { if (category == "Shell") shellWarnings.Add(message); });
+                Log.Listeners.Add(log);
+                try
+                {
+                    Assert.True(_app.Back());
+                    _app.WaitUntil(() => _app.CurrentPage is ScanPage, "the scan list shows");
+                }
+                finally
+                {
+                    Log.Listeners.Remove(log);
+                }
+                Assert.Empty(shellWarnings);
+                Assert.DoesNotContain(_app.Rows, r => r.Cell.BindingContext == device);
+            }
+            finally
+            {
+                _app.Ble.SetInRange(device.BleDevice.Uuid, true);
+            }
+            _app.WaitUntil(() => _app.Rows.Any(r => r.Cell.BindingContext == device), "the device is listed again");
         }
 
         [Fact]

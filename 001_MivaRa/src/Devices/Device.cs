@@ -121,7 +121,15 @@ namespace MivaRa.Devices
             State = DeviceState.Configuring;
             Configurable = false;
 
-            await _chConfig.WriteWithoutResponseAsync(rec);
+            try
+            {
+                await _chConfig.WriteWithoutResponseAsync(rec);
+            }
+            catch (Exception ex)
+            {
+                // A failed write ends the processing loop, which leaves the device Failed.
+                _tcsWake?.TrySetException(ex);
+            }
 
             // The state is restored only if nothing else changed it during the write, such as a
             // failure.
@@ -523,6 +531,7 @@ namespace MivaRa.Devices
                         if (!TryGetCharacteristic(Guids.svcOTA, Guids.chOTAControl, out IBleCharacteristic chCtl))
                         {
                             _updateImage = null;
+                            State = DeviceState.Failed;
                             return;
                         }
 
@@ -587,9 +596,11 @@ namespace MivaRa.Devices
                     }
 
                     // This waits for WakeProcessor (a property change while not focused, or a new
-                    // firmware image) or for the configuration notifications to end or fail.
-                    // ConnectionRequired is then checked again.
-                    await _tcsWake.Task;
+                    // firmware image), and ConnectionRequired is then checked again, or for the
+                    // configuration notifications to fail or to end: the link dropped, so the device
+                    // is Disconnected and connected again while it is still required.
+                    if (!await _tcsWake.Task)
+                        break;
                 }
 
                 await connection.DisconnectAsync();
@@ -716,8 +727,9 @@ namespace MivaRa.Devices
 
         /// <summary>
         /// The subscription is made before the request is written so the first block is not missed.
-        /// Timeout allows 5 seconds between notifications. Errors are stored in the report rather
-        /// than thrown, and the state always returns to Connected.
+        /// Timeout allows 5 seconds between notifications. Errors, and an end of the notifications
+        /// before the empty block, are stored in the report rather than thrown, and the state
+        /// returns to Connected unless the connection ended meanwhile.
         /// </summary>
         public async Task<DiagnosticReport> GetDiagnosticsAsync(byte request)
         {
@@ -744,6 +756,11 @@ namespace MivaRa.Devices
                     {
                         result.Error = error;
                         done.TrySetResult(null);
+                    },
+                    () =>
+                    {
+                        result.Error = new System.IO.EndOfStreamException();
+                        done.TrySetResult(null);
                     }))
                 {
                     await ch.WriteWithoutResponseAsync(new byte[] { request });
@@ -754,7 +771,8 @@ namespace MivaRa.Devices
             }
             finally
             {
-                State = DeviceState.Connected;
+                if (State == DeviceState.DownloadingDiagnostics)
+                    State = DeviceState.Connected;
             }
         }
 

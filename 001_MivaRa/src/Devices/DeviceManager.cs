@@ -69,7 +69,8 @@ namespace MivaRa.Devices
 
         public void UpdateFocused(ISet<Device> focusedDevices)
         {
-            foreach (var dev in Devices) {
+            // A copy, since unfocusing a lost device removes it from Devices.
+            foreach (var dev in new List<Device>(Devices)) {
                 dev.Focused = focusedDevices.Contains(dev);
             }
         }

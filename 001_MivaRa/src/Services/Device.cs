@@ -84,8 +84,8 @@ namespace MivaRa.Services
         }
 
         /// <summary>
-        /// async void: write failures are not observed by the caller. Nothing is sent when no
-        /// configuration characteristic was found.
+        /// async void: a failed write ends ProcessAsync's wait, which leaves the device Failed.
+        /// Nothing is sent when no configuration characteristic was found.
         /// </summary>
         protected async void SetConfiguration(char type, byte[] value)
         {
@@ -97,7 +97,14 @@ namespace MivaRa.Services
                 var d = new byte[1 + value.Length];
                 d[0] = (byte)type;
                 value.CopyTo(d, 1);
-                await ch.WriteWithoutResponseAsync(d);
+                try
+                {
+                    await ch.WriteWithoutResponseAsync(d);
+                }
+                catch (Exception error)
+                {
+                    this._tcsDone?.TrySetException(error);
+                }
             }
         }
 

@@ -113,9 +113,9 @@ namespace MivaRa.Services
 
         internal void CalibrationWeightEditingComplete()
         {
-            // Accepts a comma as decimal separator. Invalid text keeps the old value, and the text
-            // is reformatted either way.
-            if (decimal.TryParse(this.CalibrationWeightText.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var w))
+            // Accepts a comma as decimal separator and the unit left in place. Invalid text keeps the
+            // old value, and the text is reformatted either way.
+            if (decimal.TryParse(this.CalibrationWeightText.Replace("kg", string.Empty).Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var w))
             {
                 this.CalibrationWeight = w;
             }
@@ -125,8 +125,7 @@ namespace MivaRa.Services
 
         void FormatCalibrationWeightText()
         {
-            // Display text includes the unit; parsing it back fails on " kg", so the entry field
-            // must be edited to a bare number.
+            // Display text includes the unit, which parsing it back skips.
             this.CalibrationWeightText = $"{this.CalibrationWeight} kg";
         }
 
