@@ -180,26 +180,12 @@ namespace MivaRa.Tests
             var sensor = Open<Device>("internal");
             _app.WaitUntil(() => _app.Row("Firmware")?.Text.EndsWith("(2.0.0.0 available)") == true, "the firmware cell offers 2.0.0.0");
 
-            // Read at StateDisplay's change, raised before State's: the DeviceManager hears State
-            // and may move the device on at once (a Ready device on a page connects again).
-            var states = new List<DeviceState>();
-            PropertyChangedEventHandler record = (sender, e) =>
-            {
-                if (e.PropertyName == nameof(Device.StateDisplay))
-                    states.Add(sensor.State);
-            };
             var start = _app.Writes("internal").Count;
-            _app.Run(() => sensor.PropertyChanged += record);
-            try
+            WaitForStates(sensor, () =>
             {
                 _app.Tap("Firmware");
                 _app.Answer("Continue", "Firmware update");
-                _app.WaitUntil(() => states.SkipWhile(s => s != DeviceState.Upgrading).Contains(DeviceState.Ready), "the device is Ready after upgrading");
-            }
-            finally
-            {
-                _app.Run(() => sensor.PropertyChanged -= record);
-            }
+            }, DeviceState.Upgrading, DeviceState.Ready, "the device is Ready after upgrading");
 
             // Control 0, the image in order on the data characteristic, control 3.
             var ota = _app.Writes("internal").Skip(start).Where(w => w.Service == OtaService).ToList();
@@ -220,27 +206,36 @@ namespace MivaRa.Tests
             // The range tester's firmware takes no update over the air.
             var tester = _app.Open("rangetest");
             var start = _app.Writes("rangetest").Count;
+            WaitForStates(tester, () => _app.Run(() => tester.UpdateFirmware(new byte[16])),
+                DeviceState.Failed, DeviceState.Connected, "the update fails and the tester connects again");
+            Assert.DoesNotContain(_app.Writes("rangetest").Skip(start), w => w.Service == OtaService);
+            _app.GoHome();
+        }
+
+        /// <summary>
+        /// Does the action and waits until the device has gone through the first state and later the
+        /// second. The states are read at StateDisplay's change, raised before State's: the
+        /// DeviceManager hears State and may move the device on at once (a Ready device on a page
+        /// connects again).
+        /// </summary>
+        void WaitForStates(Device device, Action action, DeviceState first, DeviceState then, string what)
+        {
             var states = new List<DeviceState>();
             PropertyChangedEventHandler record = (sender, e) =>
             {
                 if (e.PropertyName == nameof(Device.StateDisplay))
-                    states.Add(tester.State);
+                    states.Add(device.State);
             };
-            _app.Run(() =>
-            {
-                tester.PropertyChanged += record;
-                tester.UpdateFirmware(new byte[16]);
-            });
+            _app.Run(() => device.PropertyChanged += record);
             try
             {
-                _app.WaitUntil(() => states.SkipWhile(s => s != DeviceState.Failed).Contains(DeviceState.Connected), "the update fails and the tester connects again");
+                action();
+                _app.WaitUntil(() => states.SkipWhile(s => s != first).Contains(then), what);
             }
             finally
             {
-                _app.Run(() => tester.PropertyChanged -= record);
+                _app.Run(() => device.PropertyChanged -= record);
             }
-            Assert.DoesNotContain(_app.Writes("rangetest").Skip(start), w => w.Service == OtaService);
-            _app.GoHome();
         }
 
         /// <summary>Goes home, taps the device's row in the scan list and waits for its page and, for a sensor, its lookup.</summary>

@@ -85,7 +85,8 @@ namespace MivaRa.Tests
                 _app.WaitUntil(() => device.State == MivaRa.Devices.DeviceState.Lost, "the device is lost", TimeSpan.FromSeconds(45));
                 Assert.Contains(device, _app.Run(() => MivaRa.Devices.DeviceManager.Instance.Devices.ToList()));
 
-                // Back leaves it to the list, which drops it (the Shell logs a failed navigation as a warning).
+                // Back unfocuses it and the list drops it. The Shell catches what fails on the way
+                // and only logs it as a warning, so the Forms log is read.
                 var shellWarnings = new List<string>();
                 var log = new DelegateLogListener((category, message) => { if (category == "Shell") shellWarnings.Add(message); });
                 Log.Listeners.Add(log);
