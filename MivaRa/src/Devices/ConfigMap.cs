@@ -12,8 +12,8 @@ namespace MivaRa.Devices
     /// </summary>
     public class ConfigMap
     {
-        private SortedDictionary<string, ConfigProperty> _nameMap;
-        private SortedDictionary<string, ConfigKey> _idMap;
+        private SortedDictionary<string, ConfigProperty> _propertyNameMap;
+        private SortedDictionary<string, ConfigKey> _keyNameMap;
         private Dictionary<uint, ConfigKey> _fnvMap;
         private Dictionary<char, ConfigKey> _legacyMap;
         private static ConcurrentDictionary<Type, ConfigMap> s_cache = new ConcurrentDictionary<Type, ConfigMap>();
@@ -40,16 +40,16 @@ namespace MivaRa.Devices
         {
             if (baseMap == null)
             {
-                _nameMap = new SortedDictionary<string, ConfigProperty>();
-                _idMap = new SortedDictionary<string, ConfigKey>();
+                _propertyNameMap = new SortedDictionary<string, ConfigProperty>();
+                _keyNameMap = new SortedDictionary<string, ConfigKey>();
                 _fnvMap = new Dictionary<uint, ConfigKey>();
                 _legacyMap = new Dictionary<char, ConfigKey>();
             }
             else
             {
                 // Copies, so adding keys here never alters the base type's map.
-                _nameMap = new SortedDictionary<string, ConfigProperty>(baseMap._nameMap);
-                _idMap = new SortedDictionary<string, ConfigKey>(baseMap._idMap);
+                _propertyNameMap = new SortedDictionary<string, ConfigProperty>(baseMap._propertyNameMap);
+                _keyNameMap = new SortedDictionary<string, ConfigKey>(baseMap._keyNameMap);
                 _fnvMap = new Dictionary<uint, ConfigKey>(baseMap._fnvMap);
                 _legacyMap = new Dictionary<char, ConfigKey>(baseMap._legacyMap);
             }
@@ -63,7 +63,7 @@ namespace MivaRa.Devices
                 {
                     ConfigKey key;
                     // A key name reused within the same type adds another property to that key.
-                    if (!_idMap.TryGetValue(attr.Name, out key))
+                    if (!_keyNameMap.TryGetValue(attr.Name, out key))
                     {
                         key = new ConfigKey(attr, t);
                     }
@@ -74,7 +74,7 @@ namespace MivaRa.Devices
                         key = new ConfigKey(attr, t, key);
                     }
 
-                    _idMap[attr.Name] = key;
+                    _keyNameMap[attr.Name] = key;
                     _fnvMap[key.ID] = key;
                     char legacyId = attr.Legacy;
                     // Legacy IDs share the hashed-ID dictionary, widened from char to uint, so
@@ -84,7 +84,7 @@ namespace MivaRa.Devices
                     var p = new ConfigProperty(key, prop, attr);
 
                     key.AddProperty(p);
-                    _nameMap[prop.Name] = p;
+                    _propertyNameMap[prop.Name] = p;
                 }
             }
         }
@@ -94,13 +94,13 @@ namespace MivaRa.Devices
             get
             {
                 // Ordered by key name, then by property insertion order within each key.
-                return _idMap.Values.SelectMany(k => k.Properties);
+                return _keyNameMap.Values.SelectMany(k => k.Properties);
             }
         }
 
-        public bool TryGet(string id, out ConfigKey ck)
+        public bool TryGet(string keyName, out ConfigKey ck)
         {
-            return _idMap.TryGetValue(id, out ck);
+            return _keyNameMap.TryGetValue(keyName, out ck);
         }
         public bool TryGet(uint fnv, out ConfigKey ck)
         {
@@ -108,7 +108,7 @@ namespace MivaRa.Devices
         }
         public bool TryGetProperty(string name, out ConfigProperty cp)
         {
-            return _nameMap.TryGetValue(name, out cp);
+            return _propertyNameMap.TryGetValue(name, out cp);
         }
     }
 }

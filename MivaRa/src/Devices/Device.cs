@@ -442,7 +442,7 @@ namespace MivaRa.Devices
             Data += data?.SensorData;
         }
 
-        internal void StopTimer() => _timer++;
+        internal void StopTimer() => _timerGeneration++;
         internal void RestartTimer()
         {
             if (State == DeviceState.Lost)
@@ -450,17 +450,17 @@ namespace MivaRa.Devices
 
             // Each start gets a new generation number. StopTimer or a later start makes older
             // callbacks return false and stop.
-            var tm = ++_timer;
+            var tm = ++_timerGeneration;
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(1), () => Timer(tm));
         }
         private bool Timer(int timer)
         {
-            if (_timer != timer)
+            if (_timerGeneration != timer)
                 return false;
 
             // LastSeen counts seconds since the last advertisement. At 30 the device becomes Lost
             // and the timer ends.
-            LastSeen = ++LastSeen;
+            LastSeen++;
             if (LastSeen == 30)
             {
                 State = DeviceState.Lost;
@@ -653,11 +653,11 @@ namespace MivaRa.Devices
 
                 // This is a generation number. Notifications from an earlier interrogation's
                 // subscription only complete their own subject and are otherwise ignored.
-                var config = ++_config;
+                var config = ++_configGeneration;
                 var initConfigRead = new Subject<bool>();
                 _chConfig.Notifications().Subscribe(
                     data => {
-                        if (_config != config)
+                        if (_configGeneration != config)
                         {
                             initConfigRead.OnCompleted();
                             return;
@@ -786,7 +786,7 @@ namespace MivaRa.Devices
         /// </summary>
         public ConfigMap ConfigMap => _configMap ?? (_configMap = ConfigMap.Get(GetType()));
 
-        int _timer, _config;
+        int _timerGeneration, _configGeneration;
 
         private HashSet<ConfigProperty> _configUnsetProperties;
 

@@ -29,8 +29,8 @@ namespace MivaRa.Services
         Version version;
         decimal voltage;
         int lastSeen;
-        int _timer;
-        int _config;
+        int _timerGeneration;
+        int _configGeneration;
 
         public Device()
         {
@@ -319,7 +319,7 @@ namespace MivaRa.Services
         /// </summary>
         internal void StopTimer()
         {
-            this._timer++;
+            this._timerGeneration++;
         }
 
         internal void RestartTimer()
@@ -327,8 +327,8 @@ namespace MivaRa.Services
             if (this.State != DeviceState.Lost)
             {
                 // Each timer captures its generation; only the callback matching the current
-                // _timer keeps counting.
-                var t = ++this._timer;
+                // _timerGeneration keeps counting.
+                var t = ++this._timerGeneration;
                 Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
                     return this.Timer(t);
@@ -338,7 +338,7 @@ namespace MivaRa.Services
 
         bool Timer(int timer)
         {
-            if (this._timer != timer)
+            if (this._timerGeneration != timer)
             {
                 // Timer was reset (probably associated with new scan).
                 return false;
@@ -448,13 +448,13 @@ namespace MivaRa.Services
                 this.OnConfigReset();
                 // Generation number so notifications from an earlier interrogation end their own
                 // wait instead of applying data.
-                var config = ++this._config;
+                var config = ++this._configGeneration;
 
                 // Read current configuration
                 var initConfigRead = new Subject<bool>();
                 this._chConfig.Notifications().Subscribe(data =>
                 {
-                    if (this._config != config)
+                    if (this._configGeneration != config)
                     {
                         initConfigRead.OnCompleted();
                     }
