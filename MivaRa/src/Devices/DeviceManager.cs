@@ -35,7 +35,7 @@ namespace MivaRa.Devices
             DisplayedDevices.Limit = Settings.Instance.DisplayedDevicesLimit;
             // Only sensors of the internal type that already have an address pass this filter;
             // anything that is not a SensorDevice is excluded.
-            InternalSensors = new ObservableCollectionView<Device>(Devices, d => (d as SensorDevice) is SensorDevice sd && sd.Type == SensorType.Internal && sd.HasAddress, null, false, true);
+            InternalSensors = new ObservableCollectionView<Device>(Devices, d => d is SensorDevice sd && sd.Type == SensorType.Internal && sd.HasAddress, null, false, true);
             Settings.Instance.PropertyChanged += SettingsChanged;
         }
 

@@ -13,7 +13,7 @@ namespace MivaRa.Devices
         /// <summary>
         /// Battery voltage limit for gateways, as a decimal so it compares exactly.
         /// </summary>
-        static readonly decimal GatewayBatteryAlertLimit = (decimal)3.5;
+        static readonly decimal GatewayBatteryAlertLimit = 3.5m;
 
         public GatewayDevice() {}
 

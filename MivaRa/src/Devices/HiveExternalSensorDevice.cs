@@ -8,7 +8,7 @@ namespace MivaRa.Devices
     [SensorType('H', 'e')]
     internal class HiveExternalSensorDevice: SensorDevice
     {
-        static readonly decimal DefaultCalibrationWeight = (decimal)5.0;
+        static readonly decimal DefaultCalibrationWeight = 5m;
 
         /// <summary>
         /// The calibration weight is stored in the app-wide Properties, so it is shared by every
@@ -32,8 +32,8 @@ namespace MivaRa.Devices
         {
             // Sent as a little-endian 16-bit count of thousandths. For example, 5.0 becomes 5000,
             // sent as 0x88 0x13. Values at or above 65.536 lose their high bits.
-            var p = (uint)(CalibrationWeight * 1000);
-            SetConfiguration(new ConfigKey("scale.gain", (byte)0x21), new byte[] { (byte)p, (byte)(p >> 8) });
+            var thousandths = (uint)(CalibrationWeight * 1000);
+            SetConfiguration(new ConfigKey("scale.gain", (byte)0x21), new byte[] { (byte)thousandths, (byte)(thousandths >> 8) });
             return Task.CompletedTask;
         }
     }

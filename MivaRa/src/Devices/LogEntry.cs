@@ -34,7 +34,7 @@ namespace MivaRa.Devices
                 ? data.ToHexString(5, data.Length - 5, true, false)
                 : s_encoding.GetString(data, 5, data.Length - 5);
 
-            var time = (int)data[1] | ((int)data[2] << 8) | ((int)data[3] << 16) | ((int)data[4] << 24);
+            var time = data[1] | (data[2] << 8) | (data[3] << 16) | (data[4] << 24);
             // The first entry sets the shared reference time, so all timestamps are relative to
             // it; the first one shows zero.
             var reference = referenceTime ?? (referenceTime = time) ?? time;
@@ -48,7 +48,7 @@ namespace MivaRa.Devices
             get
             {
                 // NOTE: Device time ticks at 32768 Hz, TimeSpan ticks at 10 MHz.
-                var t = new TimeSpan(this._time * 10000000L / 32768);
+                var t = new TimeSpan(this._time * TimeSpan.TicksPerSecond / 32768);
                 // Hours wrap at 24, since the days component is not shown.
                 return string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D3}", t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
             }

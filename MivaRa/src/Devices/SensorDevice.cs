@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -201,7 +202,7 @@ namespace MivaRa.Devices
                     // A 404 means the server does not know the sensor yet; this counts as loaded,
                     // while any other API status leaves it not loaded.
                     if(ex is ApiClientException apiEx)
-                        SensorInfoLoaded = (int)apiEx.StatusCode == 404;
+                        SensorInfoLoaded = apiEx.StatusCode == HttpStatusCode.NotFound;
                     
                     // we recovered from the error (fetch info of not yet existing SensorDevice)
                     // but we still log internally if the issue occurs
