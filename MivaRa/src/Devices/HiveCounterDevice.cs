@@ -81,9 +81,9 @@ namespace MivaRa.Devices
             {
                 // This word is the same for every channel and could be computed once before the
                 // loop.
-                int b = (data[1] | (data[2] << 8) | (data[3] << 16));
+                int stateBits = (data[1] | (data[2] << 8) | (data[3] << 16));
 
-                _diagnosticSamples[i] = new PlotSample(data[4 + i], data[16 + i], (b & (1 << i)) != 0, (b & ((1 << 12) << i)) != 0);
+                _diagnosticSamples[i] = new PlotSample(data[4 + i], data[16 + i], (stateBits & (1 << i)) != 0, (stateBits & ((1 << 12) << i)) != 0);
                 _plots._plots[i].AddSample(_diagnosticSamples[i]);
             }
             FirePropertyChanged(nameof(DiagnosticSample));

@@ -14,9 +14,9 @@ namespace MivaRa.Devices.PlotData
         private TSample[] _samples;
         private int _sampleCount;
         
-        public PlotData(int sampleCount)
+        public PlotData(int capacity)
         {
-            _samples = new TSample[sampleCount];
+            _samples = new TSample[capacity];
         }
 
         /// <summary>
