@@ -146,12 +146,10 @@ namespace HivePlots
         {
             var visibleBounds = _scroll.VisibleBounds;
 
-            // xMin holds the right edge and xMax the left edge of the visible range, and the code
-            // below uses them that way.
-            var xMin = (float)visibleBounds.Right;
-            var xMax = (float)visibleBounds.Left;
+            var xMax = (float)visibleBounds.Right;
+            var xMin = (float)visibleBounds.Left;
 
-            if(xMax >= xMin)
+            if(xMin >= xMax)
             {
                 return; // bail out if zero width
             }
@@ -168,18 +166,18 @@ namespace HivePlots
             {
                 // Asks for one unit beyond each edge so lines run off the sides instead of
                 // stopping short.
-                var points = series.GetPoints(xMax - 1, xMin + 1);
+                var points = series.GetPoints(xMin - 1, xMax + 1);
                 var iMin = 0;
                 var iMax = points.Count - 1;
 
                 // Keeps only one point before the left margin and one after the right. GetPoints
                 // must return points in ascending X for this to work.
-                while(iMin < iMax && points[iMin + 1].X < xMax - 1)
+                while(iMin < iMax && points[iMin + 1].X < xMin - 1)
                 {
                     iMin++;
                 }
 
-                while(iMin < iMax && points[iMax - 1].X > xMin + 1)
+                while(iMin < iMax && points[iMax - 1].X > xMax + 1)
                 {
                     iMax--;
                 }
@@ -238,8 +236,8 @@ namespace HivePlots
 
             // X comes from the scroll window rather than the data, so the view scrolls while Y
             // auto-fits.
-            dataBounds.Left = xMax;
-            dataBounds.Right = xMin;
+            dataBounds.Left = xMin;
+            dataBounds.Right = xMax;
 
             var scaleX = paintRect.Width / dataBounds.Width;
             // Negative scale makes larger Y draw higher. Example: X 100..200 on 600 px gives
@@ -282,7 +280,7 @@ namespace HivePlots
                     // Grows the step until lines are at least 10 layout units apart. Example: 1000
                     // data units on a 300-wide view is 0.3 per unit, so step 1 becomes 100 (30
                     // apart).
-                    var xStepCurrentScaling = (double)Width / dataBounds.Width;
+                    var xStepCurrentScaling = Width / dataBounds.Width;
 
                     while(xStepCurrentScaling * xStep < 10)
                     {
@@ -292,7 +290,7 @@ namespace HivePlots
 
                 if(yStep > 0)
                 {
-                    var yStepCurrentScaling = (double)Height / dataBounds.Height;
+                    var yStepCurrentScaling = Height / dataBounds.Height;
 
                     while(yStepCurrentScaling * yStep < 10)
                     {
@@ -329,14 +327,14 @@ namespace HivePlots
                         } while(next < dataBounds.Bottom);
                     }
 
-                    using(var seriesPaint = new SKPaint
+                    using(var gridPaint = new SKPaint
                     {
                         Color = grid.Color.ToSKColor(),
                         StrokeWidth = grid.Width * basePointScaleFactor,
                         Style = SKPaintStyle.Stroke
                     })
                     {
-                        canvas.DrawPath(gridPath, seriesPaint);
+                        canvas.DrawPath(gridPath, gridPaint);
                     }
                 }
             }
