@@ -34,14 +34,14 @@ namespace MivaRa
 
 		/// <summary>
 		/// Snapshot of the per-type flags in this order: counters, varroa killers, gateways,
-		/// internal, external, enviro. LoadDefaultValues and OnDisplayAllChanged must keep the same
+		/// internal, external, enviro. SnapshotDisplayFlags and OnDisplayAllChanged must keep the same
 		/// order. The first snapshot is of the loaded values, taken when Instance is created.
 		/// </summary>
-		private readonly bool[] _defaultValues = new bool[ 6 ];
+		private readonly bool[] _displayFlagsSnapshot = new bool[ 6 ];
 
 		public static readonly Settings Instance = new Settings();
 
-		private Settings() { LoadDefaultValues(); }
+		private Settings() { SnapshotDisplayFlags(); }
 
 		// PROPERTIES
 
@@ -370,7 +370,7 @@ namespace MivaRa
 			// off later restores them.
 			if ( DisplayAll ) {
 
-				LoadDefaultValues();
+				SnapshotDisplayFlags();
 
 				DisplayCounters = true;
 				DisplayVarroaKillers = true;
@@ -381,12 +381,12 @@ namespace MivaRa
 
 			} else {
 
-				DisplayCounters = _defaultValues[ 0 ];
-				DisplayVarroaKillers = _defaultValues[ 1 ];
-				DisplayGateways = _defaultValues[ 2 ];
-				DisplayInternalSensors = _defaultValues[ 3 ];
-				DisplayExternalSensors = _defaultValues[ 4 ];
-				DisplayEnviroSensors = _defaultValues[ 5 ];
+				DisplayCounters = _displayFlagsSnapshot[ 0 ];
+				DisplayVarroaKillers = _displayFlagsSnapshot[ 1 ];
+				DisplayGateways = _displayFlagsSnapshot[ 2 ];
+				DisplayInternalSensors = _displayFlagsSnapshot[ 3 ];
+				DisplayExternalSensors = _displayFlagsSnapshot[ 4 ];
+				DisplayEnviroSensors = _displayFlagsSnapshot[ 5 ];
 
 			}
 		}
@@ -399,22 +399,22 @@ namespace MivaRa
 			// hidden. Turning a type on changes nothing here.
 			if ( DisplayAll && !displayValue ) {
 
-				LoadDefaultValues();
+				SnapshotDisplayFlags();
 				DisplayAll = false;
 
 			} 
 			
 		}
 
-		void LoadDefaultValues()
+		void SnapshotDisplayFlags()
 		{
 
-			_defaultValues[ 0 ] = DisplayCounters;
-			_defaultValues[ 1 ] = DisplayVarroaKillers;
-			_defaultValues[ 2 ] = DisplayGateways;
-			_defaultValues[ 3 ] = DisplayInternalSensors;
-			_defaultValues[ 4 ] = DisplayExternalSensors;
-			_defaultValues[ 5 ] = DisplayEnviroSensors;
+			_displayFlagsSnapshot[ 0 ] = DisplayCounters;
+			_displayFlagsSnapshot[ 1 ] = DisplayVarroaKillers;
+			_displayFlagsSnapshot[ 2 ] = DisplayGateways;
+			_displayFlagsSnapshot[ 3 ] = DisplayInternalSensors;
+			_displayFlagsSnapshot[ 4 ] = DisplayExternalSensors;
+			_displayFlagsSnapshot[ 5 ] = DisplayEnviroSensors;
 
 		}
 

@@ -86,10 +86,10 @@ namespace MivaRa.Controls
 			_running = true;
 			
 			_delayBefore = new ResettableDelay(_helpPopupInterval);
-			var a = await _delayBefore;
+			var elapsed = await _delayBefore;
 			_delayBefore = null;
 
-			if (a && _active) {
+			if (elapsed && _active) {
 
 				// Created before the fade-in so Activity and Abort can reach it during the fade.
 				_delayShow = new ResettableDelay(TimeSpan.FromSeconds(2));

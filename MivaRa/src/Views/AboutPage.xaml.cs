@@ -23,14 +23,14 @@ namespace MivaRa.Views
             BindingContext = this;
         }
 
-          private ICommand cu;
+          private ICommand openUrl;
           public ICommand OpenUrl
           {
-            get => cu;
+            get => openUrl;
             private set
             {
-              if (Equals(cu, value)) return;
-              cu = value;
+              if (Equals(openUrl, value)) return;
+              openUrl = value;
               OnPropertyChanged();
             }
           }

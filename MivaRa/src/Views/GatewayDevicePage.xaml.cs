@@ -15,27 +15,27 @@ namespace MivaRa.Views
         void RunDiagnostic(object sender, System.EventArgs e)
         {
             // Does nothing until the page is bound to a GatewayDevice.
-            if (BindingContext is GatewayDevice gh)
+            if (BindingContext is GatewayDevice gateway)
             {
-                gh.RunDiagnostic();
+                gateway.RunDiagnostic();
             }
         }
 
         void ClearDiagnosticLog(object sender, System.EventArgs e)
         {
-            if (BindingContext is GatewayDevice gh)
+            if (BindingContext is GatewayDevice gateway)
             {
-                gh.ClearDiagnostic();
+                gateway.ClearDiagnostic();
             }
         }
 
         void SendDiagnostics(object sender, System.EventArgs e)
         {
-            if (BindingContext is GatewayDevice gh)
+            if (BindingContext is GatewayDevice gateway)
             {
                 // Sends the log as one text with one entry per line. The share task is not
                 // awaited, so the handler returns while the share sheet is still open.
-                Share.RequestAsync(string.Join("\n", gh.DiagnosticLog), $"HiveGateway Diagnostic Log");
+                Share.RequestAsync(string.Join("\n", gateway.DiagnosticLog), $"HiveGateway Diagnostic Log");
             }
         }
     }

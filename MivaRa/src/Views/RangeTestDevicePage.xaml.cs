@@ -6,8 +6,6 @@ using Xamarin.Essentials;
 
 using MivaRa.Devices;
 
-using Device = MivaRa.Devices.RangeTestDevice;
-
 namespace MivaRa.Views {
   [SensorType ('R', '5')]
   [XamlCompilation (XamlCompilationOptions.Compile)]
@@ -20,12 +18,12 @@ namespace MivaRa.Views {
     /// Handlers do nothing unless bound to a range test device.
     /// </summary>
     void RunTest (object sender, EventArgs e) {
-      if (BindingContext is Device device)
+      if (BindingContext is RangeTestDevice device)
         device.RunTest ();
     }
 
     void ClearLog (object sender, EventArgs e) {
-      if (BindingContext is Device device)
+      if (BindingContext is RangeTestDevice device)
         device.ClearLog ();
     }
 
@@ -33,7 +31,7 @@ namespace MivaRa.Views {
     /// Shares log entries joined one per line; an empty log gives empty text.
     /// </summary>
     void SendLog (object sender, EventArgs e) {
-      if (BindingContext is Device device)
+      if (BindingContext is RangeTestDevice device)
         Share.RequestAsync (string.Join ("\n", device.Log), "Range Test Log");
     }
   }

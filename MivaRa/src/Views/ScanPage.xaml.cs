@@ -16,28 +16,28 @@ namespace MivaRa.Views
 
 		void ListView_ItemTapped(object sender, ItemTappedEventArgs e)
 		{
-			var l = (ListView)sender;
-			var item = l.SelectedItem;
+			var listView = (ListView)sender;
+			var item = listView.SelectedItem;
 			// Clear the selection after reading it, so the row does not stay highlighted and can
 			// be tapped again.
-			l.SelectedItem = null;
+			listView.SelectedItem = null;
 
-			Page p = null;
-			if (item is GatewayDevice d) {
-				p = new GatewayDevicePage();
+			Page page = null;
+			if (item is GatewayDevice) {
+				page = new GatewayDevicePage();
 			}
-			else if (item is SensorDevice s) {
+			else if (item is SensorDevice sensor) {
 				// When this yields null, no page opens.
-				p = s.Type.CreatePage();
+				page = sensor.Type.CreatePage();
 			}
 			else {
-				p = new UnknownSensorDevicePage();
+				page = new UnknownSensorDevicePage();
 			}
 
-			if (p != null) {
-				p.BindingContext = item;
+			if (page != null) {
+				page.BindingContext = item;
 				hint.Abort();
-				Navigation.PushAsync(p);
+				Navigation.PushAsync(page);
 			}
 			else {
 				hint.Activity();
