@@ -39,17 +39,17 @@ namespace MivaRa.Services
 
             // Only the two sensor type codes handled by SensorData are accepted, so Type is always
             // External or Internal after a successful parse.
-            if (data[3] != 0x69 && data[3] != 0x65)
+            if (data[3] != (byte)SensorType.Internal && data[3] != (byte)SensorType.External)
             {
                 return null;
             }
 
             // Payload is everything after the header; a six-byte input gives an empty payload.
-            byte[] d = new byte[data.Length - 6];
-            Array.Copy(data, 6, d, 0, d.Length);
+            byte[] payload = new byte[data.Length - 6];
+            Array.Copy(data, 6, payload, 0, payload.Length);
 
             // Age is little-endian from bytes 4 and 5, e.g. 0x34, 0x12 gives 0x1234.
-            return new AdvertisementData((SensorType)data[3], (ushort)(data[4] | (data[5] << 8)), d);
+            return new AdvertisementData((SensorType)data[3], (ushort)(data[4] | (data[5] << 8)), payload);
         }
 
         public SensorType Type

@@ -105,7 +105,7 @@ namespace MivaRa.Services
             // Try to lookup device in map to see if we have an instance
             this.devMap.TryGetValue(dev.Uuid, out var d);
 
-            Device cd = null;
+            Device newDevice = null;
             AdvertisementData ad = null;
 
             if (mfr != null)
@@ -122,11 +122,11 @@ namespace MivaRa.Services
                     switch (ad.Type)
                     {
                         case SensorType.External:
-                            cd = new ExternalSensorDevice();
+                            newDevice = new ExternalSensorDevice();
                             break;
 
                         case SensorType.Internal:
-                            cd = new InternalSensorDevice();
+                            newDevice = new InternalSensorDevice();
                             break;
                     }
                 }
@@ -136,7 +136,7 @@ namespace MivaRa.Services
                 // Gateway device
                 if (d == null)
                 {
-                    cd = new GatewayDevice();
+                    newDevice = new GatewayDevice();
                 }
             }
             else
@@ -145,10 +145,10 @@ namespace MivaRa.Services
                 return;
             }
 
-            if (cd != null)
+            if (newDevice != null)
             {
-                cd.PropertyChanged += this.Device_PropertyChanged;
-                this.devMap[dev.Uuid] = d = cd;
+                newDevice.PropertyChanged += this.Device_PropertyChanged;
+                this.devMap[dev.Uuid] = d = newDevice;
             }
 
             // Reached when the device is unknown and the advertisement is for neither sensor type
@@ -161,7 +161,6 @@ namespace MivaRa.Services
             }
 
             d.UpdateDevice(dev);
-            var br = d.Rssi;
             d.Update(adv.Rssi, ts, ad);
             var idx = this.Devices.IndexOf(d);
             if (idx == -1)
@@ -181,23 +180,23 @@ namespace MivaRa.Services
             }
             else if (idx > 0 && this.Devices[idx - 1].Rssi + RSSI_TOLERANCE < d.Rssi)
             {
-                var ni = idx - 1;
-                while (ni > 0 && this.Devices[ni - 1].Rssi + RSSI_TOLERANCE < d.Rssi)
+                var newIndex = idx - 1;
+                while (newIndex > 0 && this.Devices[newIndex - 1].Rssi + RSSI_TOLERANCE < d.Rssi)
                 {
-                    ni--;
+                    newIndex--;
                 }
 
-                this.Devices.Move(idx, ni);
+                this.Devices.Move(idx, newIndex);
             }
             else if (idx < this.Devices.Count - 1 && this.Devices[idx + 1].Rssi - RSSI_TOLERANCE > d.Rssi)
             {
-                var ni = idx + 1;
-                while (ni < this.Devices.Count - 1 && this.Devices[ni + 1].Rssi - RSSI_TOLERANCE > d.Rssi)
+                var newIndex = idx + 1;
+                while (newIndex < this.Devices.Count - 1 && this.Devices[newIndex + 1].Rssi - RSSI_TOLERANCE > d.Rssi)
                 {
-                    ni++;
+                    newIndex++;
                 }
 
-                this.Devices.Move(idx, ni);
+                this.Devices.Move(idx, newIndex);
             }
         }
 
@@ -235,7 +234,7 @@ namespace MivaRa.Services
 
             // Counts devices in progress (Connecting to Connected) plus those started here, capped
             // at MAX_CONNECT.
-            var cc = 0;
+            var connCount = 0;
             foreach (var x in this.Devices)
             {
                 var process = false;
@@ -256,27 +255,27 @@ namespace MivaRa.Services
                         break;
 
                     default:
-                        cc++;
+                        connCount++;
                         break;
                 }
 
                 if (process)
                 {
                     // Stop scan while connecting to the device.
-                    cc++;
-                    // Scanning stays off while any device is in progress, since cc is then above
-                    // zero.
+                    connCount++;
+                    // Scanning stays off while any device is in progress, since connCount is then
+                    // above zero.
                     this.StopScanning();
                     x.ProcessAsync();
                 }
 
-                if (cc >= MAX_CONNECT)
+                if (connCount >= MAX_CONNECT)
                 {
                     break;
                 }
             }
 
-            if (cc == 0 && this.scanner == null && this.readyAdapter != null)
+            if (connCount == 0 && this.scanner == null && this.readyAdapter != null)
             {
                 // No devices that can still be processed, resume scanning.
                 this.StartScanning(this.readyAdapter);
