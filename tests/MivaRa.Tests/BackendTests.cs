@@ -15,7 +15,7 @@ using Device = MivaRa.Devices.Device;
 namespace MivaRa.Tests
 {
     /// <summary>
-    /// Jobs 10, 11 and 12, the app against the back end (stubs/ApiServer, seed.json): the firmware
+    /// The app against the back end (stubs/ApiServer, seed.json): the firmware
     /// update through the firmware cell (and one the range tester cannot take), the sensor lookup
     /// and the assign wizard, the admin login.
     /// The server store lives for the whole run, so each test uses devices no other test here

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Issue 3, the device model, on adverts and notifications made here: decoding, devices, configuration.</summary>
+    /// <summary>The device model, on adverts and notifications made here: decoding, devices, configuration.</summary>
     [Collection("App")]
     public sealed class DeviceModelTests
     {

@@ -10,7 +10,7 @@ using EntryCell = MivaRa.Controls.EntryCell;
 namespace MivaRa.Tests
 {
     /// <summary>
-    /// Jobs 3 to 5: a device page opens by a tap, connects while shown (again after its link
+    /// A device page opens by a tap, connects while shown (again after its link
     /// drops) and disconnects on back; the gateway's and the enviro sensor's settings and the
     /// scale calibration reach the device as configuration writes. The app's gateway and enviro
     /// objects keep the values written here until their next connection reads the device's own

@@ -10,8 +10,8 @@ using Device = MivaRa.Devices.Device;
 namespace MivaRa.Tests
 {
     /// <summary>
-    /// Jobs 6, 7, 8 and 15 through the device pages on the simulated radio: the gateway's diagnostic
-    /// log, the range test log, the counter's channels and the diagnostic report.
+    /// The gateway's diagnostic log, the range test log, the counter's channels and the
+    /// diagnostic report, through the device pages on the simulated radio.
     /// </summary>
     [Collection("App")]
     public sealed class DiagnosticsTests

@@ -6,8 +6,8 @@ using Xunit;
 namespace MivaRa.Tests
 {
     /// <summary>
-    /// Job 9, the heater (status, start cycle with its firmware check, stop cycle, plots), and job 4's
-    /// heater parameters (config v2), through the scan list, HeaterDevicePage and HeaterStartPage.
+    /// The heater (status, start cycle with its firmware check, stop cycle, plots) and its
+    /// parameters (config v2), through the scan list, HeaterDevicePage and HeaterStartPage.
     /// </summary>
     [Collection("App")]
     public sealed class HeaterTests

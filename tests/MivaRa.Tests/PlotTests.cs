@@ -12,7 +12,7 @@ using Sample = MivaRa.Devices.HiveCounterDevice.PlotSample;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 16, HivePlots' PlotView drawing a counter channel's source and scrolling with its overlay, and the plot data window it reads.</summary>
+    /// <summary>HivePlots' PlotView drawing a counter channel's source and scrolling with its overlay, and the plot data window it reads.</summary>
     [Collection("App")]
     public sealed class PlotTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 2, the scan list: one cell per device type with its decoded advert data, a device lost after 30 s without adverts, and kept while its page shows (the RSSI order is StartTests').</summary>
+    /// <summary>The scan list: one cell per device type with its decoded advert data, a device lost after 30 s without adverts, and kept while its page shows (the RSSI order is StartTests').</summary>
     [Collection("App")]
     public sealed class ScanListTests
     {

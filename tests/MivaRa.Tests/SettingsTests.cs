@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Jobs 13 and 14, the menu's Settings and About pages.</summary>
+    /// <summary>The menu's Settings and About pages.</summary>
     [Collection("App")]
     public sealed class SettingsTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MivaRa.Tests
 {
-    /// <summary>Job 1, the start: the shell, the culture, and the scan following the app's lifecycle and the phone's Bluetooth.</summary>
+    /// <summary>The start: the shell, the culture, and the scan following the app's lifecycle and the phone's Bluetooth.</summary>
     [Collection("App")]
     public sealed class StartTests
     {
